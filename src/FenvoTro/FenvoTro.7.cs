@@ -1,0 +1,744 @@
+using System;
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.ServiceProcess;
+using System.Net.Sockets;
+using System.Net.NetworkInformation;
+using System.Threading;
+using System.Runtime.InteropServices;
+using System.Management;
+using System.IO;
+using System.Security.Principal;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace FenvoTro
+{
+	public partial class FenvoTro : ServiceBase
+	{
+		public partial class HTTPSession
+		{
+			private partial class ProcessRequestClass
+			{
+				private static byte[] ReadStream(Stream input)
+				{
+					byte[] array = new byte[16384];
+					using (MemoryStream memoryStream = new MemoryStream())
+					{
+						checked
+						{
+							int count;
+							while (0 < (count = input.Read(array, 0, array.Length)))
+							{
+								memoryStream.Write(array, 0, count);
+							}
+							return memoryStream.ToArray();
+						}
+					}
+				}
+			}
+		}
+
+		public class UDPSender
+		{
+			private SendPacket ReceivedDNSPacket;
+			public UDPSender(SendPacket ReceivedDNSPacket)
+			{
+				this.ReceivedDNSPacket = ReceivedDNSPacket;
+			}
+			public void SendUDPPacket()
+			{
+				ProjectData.ClearProjectError();
+				try
+				{
+					byte[] message = ReceivedDNSPacket.message;
+					byte[] array = message;
+					array[11] = 0;
+					int num5 = FenvoTro.GetInt(0, 0, message[message.Length - 2], message[message.Length - 1]);
+					int num6 = FenvoTro.GetInt(0, 0, message[message.Length - 4], message[message.Length - 3]);
+					if (num5 == 1)
+					{
+						checked
+						{
+							byte[] array2 = new byte[16]
+							{
+								192,
+								12,
+								0,
+								1,
+								0,
+								(byte)num6,
+								0,
+								0,
+								56,
+								64,
+								0,
+								4,
+								0,
+								0,
+								0,
+								0
+							};
+							byte[] array3 = array2;
+							Array.Copy(FenvoTro.TTLValue, 0, array3, 6, 4);
+							if (FenvoTro.isAuthorized(ReceivedDNSPacket.sendto))
+							{
+								string pstring = Regex.Replace(Encoding.ASCII.GetString(FenvoTro.GetBytes(message, 13, checked(message.Length - 17))), "[\\x00-\\x1f]", ".");
+								string queryName = pstring.TrimEnd('.');
+								if (FenvoTro.Logging > 2 && Conversions.ToBoolean(FenvoTro.DNSLogging))
+								{
+									StreamWriter streamWriter = FenvoTro.writer;
+									string[] array5 = new string[8]
+									{
+										DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff"),
+										" - Forwarding DNS request from : ",
+										ReceivedDNSPacket.sendto,
+										":",
+										Conversions.ToString(ReceivedDNSPacket.sendtoport),
+										" for ",
+										queryName,
+										"\r\n"
+									};
+									FenvoTro.LogWriter(streamWriter, string.Concat(array5));
+								}
+								byte[] array6 = FenvoTro.Resolver(message);
+								if (array6 != null)
+								{
+									List<int> list = UDPSender.findOccurences(array6, FenvoTro.AReplyPattern);
+									int num;
+									byte[] bytes;
+									if ((num = FenvoTro.Remained(ReceivedDNSPacket.sendto, true) - 5) < 0)
+									{
+										num = 0;
+									}
+									else
+									{
+										if (num > 1800)
+										{
+											num = 1800;
+										}
+									}
+									bytes = BitConverter.GetBytes(num);
+									Array.Reverse(bytes);
+									foreach (int current in list)
+									{
+										if (array6[current - 1] == 192)
+										{
+											if (FenvoTro.GetInt(array6[current + 5], array6[current + 6], array6[current + 7], array6[current + 8]) > num)
+											{
+												Array.Copy(bytes, 0, array6, current + 5, 4);
+											}
+										}
+									}
+									if (FenvoTro.Logging > 2 && Conversions.ToBoolean(FenvoTro.DNSLogging))
+									{
+										StreamWriter streamWriter2 = FenvoTro.writer;
+										string[] array7 = new string[8]
+										{
+											DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff"),
+											" - Forwarding DNS received reply to : ",
+											ReceivedDNSPacket.sendto,
+											":",
+											Conversions.ToString(ReceivedDNSPacket.sendtoport),
+											" for ",
+											queryName,
+											"\r\n"
+										};
+										FenvoTro.LogWriter(streamWriter2, string.Concat(array7));
+									}
+									FenvoTro.udplistener.Send(array6, array6.Length, ReceivedDNSPacket.sendto, ReceivedDNSPacket.sendtoport);
+								}
+								else
+								{
+									array[2] = 129;
+									array[3] = 131;
+									if (FenvoTro.Logging > 1 && Conversions.ToBoolean(FenvoTro.DNSLogging))
+									{
+										StreamWriter streamWriter3 = FenvoTro.writer;
+										string[] array8 = new string[8]
+										{
+											DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff"),
+											" - DNS reply to : ",
+											ReceivedDNSPacket.sendto,
+											":",
+											Conversions.ToString(ReceivedDNSPacket.sendtoport),
+											" 'Not found' for ",
+											queryName,
+											"\r\n"
+										};
+										FenvoTro.LogWriter(streamWriter3, string.Concat(array8));
+									}
+									FenvoTro.udplistener.Send(array, array.Length, ReceivedDNSPacket.sendto, ReceivedDNSPacket.sendtoport);
+								}
+							}
+							else
+							{
+								if (FenvoTro.Logging > 2 && Conversions.ToBoolean(FenvoTro.DNSLogging))
+								{
+									StreamWriter streamWriter4 = FenvoTro.writer;
+									FenvoTro.LogWriter(streamWriter4, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Redirecting unauthorized client " + ReceivedDNSPacket.sendto + " to HotSpot login page.\r\n");
+								}
+								array2[8] = 0;
+								array2[9] = 2;
+								array2[12] = Conversions.ToByte(Conversion.Int(NewLateBinding.LateGet(NewLateBinding.LateGet(FenvoTro.ScopeAddress, null, "Split", new object[]
+								{
+									"."
+								}, null, null, null), null, "GetValue", new object[]
+								{
+									0
+								}, null, null, null)));
+								array2[13] = Conversions.ToByte(Conversion.Int(NewLateBinding.LateGet(NewLateBinding.LateGet(FenvoTro.ScopeAddress, null, "Split", new object[]
+								{
+									"."
+								}, null, null, null), null, "GetValue", new object[]
+								{
+									1
+								}, null, null, null)));
+								array2[14] = Conversions.ToByte(Conversion.Int(NewLateBinding.LateGet(NewLateBinding.LateGet(FenvoTro.ScopeAddress, null, "Split", new object[]
+								{
+									"."
+								}, null, null, null), null, "GetValue", new object[]
+								{
+									2
+								}, null, null, null)));
+								array2[15] = Conversions.ToByte(Conversion.Int(NewLateBinding.LateGet(NewLateBinding.LateGet(FenvoTro.ScopeAddress, null, "Split", new object[]
+								{
+									"."
+								}, null, null, null), null, "GetValue", new object[]
+								{
+									3
+								}, null, null, null)));
+								array = (byte[])Utils.CopyArray(array, new byte[checked(array.Length + 15 + 1)]);
+								Array.Copy(array2, 0, array, checked(array.Length - 16), 16);
+								array[2] = 129;
+								array[3] = 128;
+								array[7] = 1;
+								FenvoTro.udplistener.Send(array, array.Length, ReceivedDNSPacket.sendto, ReceivedDNSPacket.sendtoport);
+							}
+						}
+					}
+					if (FenvoTro.PerformanceCounterInitialized)
+					{
+						FenvoTro.DNSReqRecvdCnt.Increment();
+						FenvoTro.DNSReqRecvdRateCnt.Increment();
+					}
+				}
+				catch (ThreadAbortException ex)
+				{
+					ProjectData.SetProjectError(ex);
+					ProjectData.ClearProjectError();
+				}
+				catch (NullReferenceException ex3)
+				{
+					ProjectData.SetProjectError(ex3);
+					ProjectData.ClearProjectError();
+				}
+				catch (Exception ex5)
+				{
+					ProjectData.SetProjectError(ex5);
+					Exception ex6 = ex5;
+					if (FenvoTro.Logging > 2 && Conversions.ToBoolean(FenvoTro.DNSLogging))
+					{
+						if (Conversions.ToBoolean(FenvoTro.Developer))
+						{
+							StreamWriter streamWriter5 = FenvoTro.writer;
+							FenvoTro.LogWriter(streamWriter5, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message (SendUDPPacket): " + Strings.Replace(ex6.Message, "\r\n", " ", 1, -1, CompareMethod.Binary) + "\r\n");
+						}
+						else
+						{
+							StreamWriter streamWriter6 = FenvoTro.writer;
+							FenvoTro.LogWriter(streamWriter6, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : " + Strings.Replace(ex6.Message, "\r\n", " ", 1, -1, CompareMethod.Binary) + "\r\n");
+						}
+					}
+					ProjectData.ClearProjectError();
+				}
+			}
+			private static List<int> findOccurences(byte[] input, byte[] pattern)
+			{
+				List<int> list = new List<int>();
+				ProjectData.ClearProjectError();
+				checked
+				{
+					try
+					{
+						int num = 0;
+						int num2 = input.Length - 1;
+						int num3 = num;
+						while (num3 <= num2)
+						{
+							if (pattern[0] == input[num3])
+							{
+								bool flag = true;
+								int num4 = 0;
+								int num5 = num3;
+								while (num4 < pattern.Length)
+								{
+									if (num5 >= input.Length || pattern[num4] != input[num5])
+									{
+										flag = false;
+										break;
+									}
+									num4++;
+									num5++;
+								}
+								if (flag)
+								{
+									list.Add(num3 - 1);
+									num3 = num5;
+								}
+							}
+							num3++;
+						}
+					}
+					catch (Exception ex)
+					{
+						ProjectData.SetProjectError(ex);
+						ProjectData.ClearProjectError();
+					}
+					return list;
+				}
+			}
+		}
+
+		public struct QuarantineUnit
+		{
+			public string UserAgent;
+			public DateTime EntryDate;
+		}
+
+		public class RadAuthClass
+		{
+			private ReceivedCoAPacket ReceivedRadAuthPacket;
+			public RadAuthClass(ReceivedCoAPacket ReceivedRadAuthPacket)
+			{
+				this.ReceivedRadAuthPacket = ReceivedRadAuthPacket;
+			}
+			public void SendRadAuthPacket()
+			{
+				ProjectData.ClearProjectError();
+				checked
+				{
+					try
+					{
+						byte[] packet = ReceivedRadAuthPacket.Packet;
+						string endpoint = ReceivedRadAuthPacket.Endpoint;
+						int port = ReceivedRadAuthPacket.Port;
+						int num = 20;
+						int num2 = FenvoTro.GetInt(0, 0, packet[2], packet[3]);
+						Hashtable hashtable = new Hashtable();
+						string cKey = "ietf";
+						byte[] array = new byte[]
+						{
+							41,
+							packet[1],
+							0,
+							20,
+							0,
+							1,
+							0,
+							1,
+							0,
+							1,
+							0,
+							1,
+							0,
+							1,
+							0,
+							1,
+							0,
+							1,
+							0,
+							1
+						};
+						int num3 = (int)packet[1];
+						bool flag = false;
+						byte[] array3 = new byte[]
+						{
+							41,
+							packet[1],
+							0,
+							20,
+							0,
+							1,
+							0,
+							1,
+							0,
+							1,
+							0,
+							1,
+							0,
+							1,
+							0,
+							1,
+							0,
+							1,
+							0,
+							1
+						};
+						byte[] bytes = Encoding.ASCII.GetBytes(FenvoTro.RADIUSAcctSecret);
+						if (num2 <= packet.Length && Operators.CompareString(endpoint, FenvoTro.RADIUSAuthServer, false) == 0 && (int)packet[0] == 40 && RadAuthClass.VerifyRequestAuthenticator(packet, num2, bytes))
+						{
+							if (FenvoTro.Logging != 0)
+							{
+								StreamWriter streamWriter = FenvoTro.writer;
+								string[] array4 = new string[6];
+								array4[0] = "RADIUS PoD from : ";
+								array4[1] = endpoint;
+								array4[2] = ":";
+								array4[3] = Conversions.ToString(port);
+								array4[4] = " - ";
+								DateTime now = DateAndTime.Now;
+								array4[5] = now.ToString("dd.MM.yyyy HH:mm:ss.fff");
+								FenvoTro.LogWriter(streamWriter, string.Concat(array4));
+								FenvoTro.LogWriter(FenvoTro.writer, "Size            : " + Conversions.ToString(num2) + " / " + Conversions.ToString(packet.Length));
+								FenvoTro.LogWriter(FenvoTro.writer, "Identifier      : " + Conversions.ToString(num3) + "\r\n");
+							}
+							if (num2 > 4096)
+							{
+								num2 = 4096;
+							}
+							while (num != num2)
+							{
+								int num4 = (int)packet[num];
+								int num5 = (int)packet[num + 1];
+								if (num4 != 26)
+								{
+									string cKey2 = cKey + "|" + Conversions.ToString(num4);
+									string text = Encoding.UTF8.GetString(packet, num + 2, num5 - 2).Trim();
+									char[] trimChars = new char[1];
+									string text2 = text.Trim(trimChars).Replace("'", "''");
+									if (Operators.CompareString(text2, "", false) != 0)
+									{
+										hashtable.Add(cKey2, Encoding.UTF8.GetString(packet, num + 2, num5 - 2).Trim().Trim(new char[1]).Replace("'", "''"));
+									}
+									num += num5;
+								}
+								else
+								{
+									flag = true;
+									break;
+								}
+							}
+							if (!flag)
+							{
+								if (Conversions.ToBoolean(hashtable.ContainsKey("ietf|44")))
+								{
+									string text3 = Conversions.ToString(hashtable["ietf|44"]);
+									string text4 = Conversions.ToString(FenvoTro.SessionIDs[text3]);
+									if (FenvoTro.Logging != 0)
+									{
+										StreamWriter streamWriter2 = FenvoTro.writer;
+										DateTime now2 = DateAndTime.Now;
+										FenvoTro.LogWriter(streamWriter2, now2.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Disconnecting active session due to disconnect request from RADIUS server - (" + text4 + ")\r\n");
+									}
+									FenvoTro.SessionIDs.Remove(text3);
+									FenvoTro.Clear(text4, 6);
+								}
+							}
+							else
+							{
+								if (FenvoTro.Logging != 0)
+								{
+									StreamWriter streamWriter3 = FenvoTro.writer;
+									DateTime now2 = DateAndTime.Now;
+									FenvoTro.LogWriter(streamWriter3, now2.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Disconnect reuqest does not contain Acct-Session-Id attribute, sending Disconnect-NAK.\r\n");
+								}
+								array[0] = 42;
+								array3[0] = 42;
+							}
+							array = (byte[])Utils.CopyArray(array, new byte[array3.Length + bytes.Length - 1 + 1]);
+							Array.Copy(array3, 20, array, 20, array3.Length - 20);
+							Array.Copy(bytes, 0, array, array3.Length, bytes.Length);
+							Array.Copy(FenvoTro.getMd5Hash(array), 0, array3, 4, 16);
+							FenvoTro.RadAuthListener.Send(array3, array3.Length, endpoint, port);
+						}
+						else
+						{
+							if (FenvoTro.Logging != 0)
+							{
+								if (num2 > packet.Length)
+								{
+									StreamWriter streamWriter4 = FenvoTro.writer;
+									DateTime now3 = DateAndTime.Now;
+									FenvoTro.LogWriter(streamWriter4, now3.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA) Received RADIUS request has an invalid length.\r\n");
+								}
+								else
+								{
+									if (Operators.CompareString(endpoint, FenvoTro.RADIUSAuthServer, false) != 0)
+									{
+										StreamWriter streamWriter5 = FenvoTro.writer;
+										DateTime now3 = DateAndTime.Now;
+										FenvoTro.LogWriter(streamWriter5, now3.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA) Ignoing RADIUS request from an unknown RADIUS server (" + endpoint + ").\r\n");
+									}
+									else
+									{
+										StreamWriter streamWriter6 = FenvoTro.writer;
+										DateTime now3 = DateAndTime.Now;
+										FenvoTro.LogWriter(streamWriter6, now3.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA) Ignoing unrecognized RADIUS request.\r\n");
+									}
+								}
+							}
+						}
+					}
+					catch (Exception ex)
+					{
+						ProjectData.SetProjectError(ex);
+						Exception ex2 = ex;
+						if (FenvoTro.Logging != 0)
+						{
+							StreamWriter streamWriter7 = FenvoTro.writer;
+							DateTime now4 = DateAndTime.Now;
+							FenvoTro.LogWriter(streamWriter7, now4.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA) " + ex2.Message + "\r\n");
+						}
+						ProjectData.ClearProjectError();
+					}
+				}
+			}
+			private static bool VerifyRequestAuthenticator(byte[] packet, int length, byte[] secret)
+			{
+				if (length < 20 || length > packet.Length)
+				{
+					return false;
+				}
+				byte[] data = new byte[length + secret.Length];
+				Array.Copy(packet, 0, data, 0, length);
+				Array.Clear(data, 4, 16);
+				Array.Copy(secret, 0, data, length, secret.Length);
+				byte[] hash = FenvoTro.getMd5Hash(data);
+				int diff = 0;
+				for (int i = 0; i < 16; i++)
+				{
+					diff |= hash[i] ^ packet[4 + i];
+				}
+				return diff == 0;
+			}
+		}
+
+		[StructLayout(LayoutKind.Explicit)]
+		public struct Anonymous_0378e134_6e84_4e34_b1e9_a3932646930f
+		{
+			[FieldOffset(0)]
+			public ulong rawContext;
+			[FieldOffset(0)]
+			public Guid providerContextKey;
+		}
+
+		[StructLayout(LayoutKind.Explicit)]
+		public struct Anonymous_46231cb1_e648_46bf_8f9d_9bc18a667f94
+		{
+			[FieldOffset(0)]
+			public Guid filterType;
+			[FieldOffset(0)]
+			public Guid calloutKey;
+		}
+
+		[StructLayout(LayoutKind.Explicit)]
+		public struct Anonymous_dbc8b4c9_cf0d_49c0_83a8_547d6149be27
+		{
+			[FieldOffset(0)]
+			public byte uint8;
+			[FieldOffset(0)]
+			public ushort uint16;
+			[FieldOffset(0)]
+			public uint uint32;
+			[FieldOffset(0)]
+			public IntPtr uint64;
+			[FieldOffset(0)]
+			public byte int8;
+			[FieldOffset(0)]
+			public short int16;
+			[FieldOffset(0)]
+			public int int32;
+			[FieldOffset(0)]
+			public IntPtr int64;
+			[FieldOffset(0)]
+			public float float32;
+			[FieldOffset(0)]
+			public IntPtr double64;
+			[FieldOffset(0)]
+			public IntPtr byteArray16;
+			[FieldOffset(0)]
+			public IntPtr byteBlob;
+			[FieldOffset(0)]
+			public IntPtr sid;
+			[FieldOffset(0)]
+			public IntPtr sd;
+			[FieldOffset(0)]
+			public IntPtr tokenInformation;
+			[FieldOffset(0)]
+			public IntPtr tokenAccessInformation;
+			[FieldOffset(0)]
+			public IntPtr unicodeString;
+		}
+
+		[StructLayout(LayoutKind.Explicit)]
+		public struct Anonymous_f598b453_e559_4f6e_a0dc_933c229067f3
+		{
+			[FieldOffset(0)]
+			public byte uint8;
+			[FieldOffset(0)]
+			public ushort uint16;
+			[FieldOffset(0)]
+			public uint uint32;
+			[FieldOffset(0)]
+			public IntPtr uint64;
+			[FieldOffset(0)]
+			public byte int8;
+			[FieldOffset(0)]
+			public short int16;
+			[FieldOffset(0)]
+			public int int32;
+			[FieldOffset(0)]
+			public IntPtr int64;
+			[FieldOffset(0)]
+			public float float32;
+			[FieldOffset(0)]
+			public IntPtr double64;
+			[FieldOffset(0)]
+			public IntPtr byteArray16;
+			[FieldOffset(0)]
+			public IntPtr byteBlob;
+			[FieldOffset(0)]
+			public IntPtr sid;
+			[FieldOffset(0)]
+			public IntPtr sd;
+			[FieldOffset(0)]
+			public IntPtr tokenInformation;
+			[FieldOffset(0)]
+			public IntPtr tokenAccessInformation;
+			[FieldOffset(0)]
+			public IntPtr unicodeString;
+			[FieldOffset(0)]
+			public IntPtr byteArray6;
+			[FieldOffset(0)]
+			public IntPtr v4AddrMask;
+			[FieldOffset(0)]
+			public IntPtr v6AddrMask;
+			[FieldOffset(0)]
+			public IntPtr rangeValue;
+		}
+
+		public struct FWPM_ACTION0
+		{
+			public uint type;
+			public Anonymous_46231cb1_e648_46bf_8f9d_9bc18a667f94 Union1;
+		}
+		public struct FWPM_DISPLAY_DATA0
+		{
+			[MarshalAs(UnmanagedType.LPWStr)]
+			public string name;
+			[MarshalAs(UnmanagedType.LPWStr)]
+			public string description;
+		}
+		public struct FWPM_FILTER0
+		{
+			public Guid filterKey;
+			public FWPM_DISPLAY_DATA0 displayData;
+			public uint flags;
+			public IntPtr providerKey;
+			public FWP_BYTE_BLOB providerData;
+			public Guid layerKey;
+			public Guid subLayerKey;
+			public FWP_VALUE0 weight;
+			public uint numFilterConditions;
+			public IntPtr filterCondition;
+			public FWPM_ACTION0 action;
+			public Anonymous_0378e134_6e84_4e34_b1e9_a3932646930f Union1;
+			public IntPtr reserved;
+			public ulong filterId;
+			public FWP_VALUE0 effectiveWeight;
+		}
+		public struct FWPM_FILTER_CONDITION0
+		{
+			public Guid fieldKey;
+			public FWP_MATCH_TYPE_ matchType;
+			public FWP_CONDITION_VALUE0 conditionValue;
+		}
+		public struct FWPM_SESSION0
+		{
+			public Guid sessionKey;
+			public FWPM_DISPLAY_DATA0 displayData;
+			public uint flags;
+			public uint txnWaitTimeoutInMSec;
+			public uint processId;
+			public SecurityIdentifier sid;
+			public string username;
+			public bool kernelMode;
+		}
+		public struct FWPM_SUBLAYER0
+		{
+			public Guid subLayerKey;
+			public FWPM_DISPLAY_DATA0 displayData;
+			public uint flags;
+			public Guid providerKey;
+			public FWP_BYTE_BLOB providerData;
+			public ushort weight;
+		}
+		public struct FWP_BYTE_BLOB
+		{
+			public uint size;
+			[MarshalAs(UnmanagedType.LPStr)]
+			public string data;
+		}
+		public struct FWP_CONDITION_VALUE0
+		{
+			public FWP_DATA_TYPE type;
+			public Anonymous_f598b453_e559_4f6e_a0dc_933c229067f3 Union1;
+		}
+		public enum FWP_DATA_TYPE
+		{
+			FWP_EMPTY,
+			FWP_UINT8,
+			FWP_UINT16,
+			FWP_UINT32,
+			FWP_UINT64,
+			FWP_INT8,
+			FWP_INT16,
+			FWP_INT32,
+			FWP_INT64,
+			FWP_FLOAT,
+			FWP_DOUBLE,
+			FWP_BYTE_ARRAY16_TYPE,
+			FWP_BYTE_BLOB_TYPE,
+			FWP_SID,
+			FWP_SECURITY_DESCRIPTOR_TYPE,
+			FWP_TOKEN_INFORMATION_TYPE,
+			FWP_TOKEN_ACCESS_INFORMATION_TYPE,
+			FWP_UNICODE_STRING_TYPE,
+			FWP_BYTE_ARRAY6_TYPE,
+			FWP_SINGLE_DATA_TYPE_MAX = 255,
+			FWP_V4_ADDR_MASK = 256,
+			FWP_V6_ADDR_MASK,
+			FWP_RANGE_TYPE,
+			FWP_DATA_TYPE_MAX
+		}
+		public enum FWP_MATCH_TYPE_
+		{
+			FWP_MATCH_EQUAL,
+			FWP_MATCH_GREATER,
+			FWP_MATCH_LESS,
+			FWP_MATCH_GREATER_OR_EQUAL,
+			FWP_MATCH_LESS_OR_EQUAL,
+			FWP_MATCH_RANGE,
+			FWP_MATCH_FLAGS_ALL_SET,
+			FWP_MATCH_FLAGS_ANY_SET,
+			FWP_MATCH_FLAGS_NONE_SET,
+			FWP_MATCH_EQUAL_CASE_INSENSITIVE,
+			FWP_MATCH_NOT_EQUAL,
+			FWP_MATCH_TYPE_MAX
+		}
+		public struct FWP_RANGE0
+		{
+			public FWP_VALUE0 valueLow;
+			public FWP_VALUE0 valueHigh;
+		}
+		public struct FWP_VALUE0
+		{
+			public FWP_DATA_TYPE type;
+			public Anonymous_dbc8b4c9_cf0d_49c0_83a8_547d6149be27 Union1;
+		}
+	}
+}
