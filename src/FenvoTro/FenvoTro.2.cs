@@ -29,7 +29,7 @@ namespace FenvoTro {
                     if (SessionCache.Count > 0) {
                         string[] Sessions = new string[SessionCache.Keys.Count - 1 + 1];
                         SessionCache.Keys.CopyTo(Sessions, 0);
-                        Parallel.ForEach(Sessions, new Action<string>(SaveSession));
+                        Parallel.ForEach(Sessions, new Action<string>(CheckSessionCache));
                     }
                 }
             }
@@ -44,7 +44,7 @@ namespace FenvoTro {
                 Updating = true;
                 if (ARPTable.Rows.Count > 0)
                 {
-                    Parallel.ForEach(ARPTable.Select(), new Action<DataRow>(CheckSessionRow));
+                    Parallel.ForEach(ARPTable.Select(), new Action<DataRow>(CheckSessionTimeout));
                     ARPTable.AcceptChanges();
                 }
                 Updating = false;
@@ -67,7 +67,7 @@ namespace FenvoTro {
                 if (Freeware == false && BlacklistEP && QuarantineTable.Count > 0) {
                         string[] EPList = new string[QuarantineTable.Keys.Count - 1 + 1];
                         QuarantineTable.Keys.CopyTo(EPList, 0);
-                        Parallel.ForEach(EPList, new Action<string>(CheckQuarantineExpiry));
+                        Parallel.ForEach(EPList, new Action<string>(CheckQuarantine));
                 }
             }
           catch(Exception exception) {

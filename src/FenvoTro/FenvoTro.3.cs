@@ -50,6 +50,8 @@ namespace FenvoTro
                         CacheSessions = Conversions.ToInteger(sGetINI(sINIFile, "Authentication", "CacheSessions", Conversions.ToString(0), true));
                     }
                     Logging = Conversions.ToInteger(sGetINI(sINIFile, "Server", "Logging", Conversions.ToString(0), true));
+                    NCSALogging = Conversions.ToBoolean(sGetINI(sINIFile, "Server", "NCSALogging", Conversions.ToString(0), true));
+                    DNSLogging = Conversions.ToBoolean(sGetINI(sINIFile, "Server", "DNSLogging", Conversions.ToString(0), true));
                     Developer = Conversions.ToBoolean(sGetINI(sINIFile, "Server", "Developer", Conversions.ToString(0), false));
                     IdleTimeout = Conversions.ToInteger(sGetINI(sINIFile, "Server", "IdleTimeout", Conversions.ToString(300), true));
                     ServerCertStr = sGetINI(sINIFile, "Server", "ServerCert", "", false);

@@ -16,7 +16,6 @@ using Microsoft.VisualBasic.CompilerServices;
 
 namespace FenvoTro
 {
-    [Microsoft.VisualBasic.CompilerServices.DesignerGenerated]
     public partial class FenvoTro : System.ServiceProcess.ServiceBase
     {
         public partial class HTTPSession

@@ -539,6 +539,12 @@ namespace FenvoTro
                 }
             }
 
+            if (HTTPSServerRunning)
+            {
+                HTTPSServerRunning = false;
+                HTTPSServer.Stop();
+            }
+
             if (AcctEnabled)
             {
                 try
