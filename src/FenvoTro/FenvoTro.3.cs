@@ -388,7 +388,7 @@ namespace FenvoTro
                             {
                                 if (EncryptPasswords)
                                 {
-                                    Password = wrapper.DecryptData(Password);
+                                    Password = wrapper.EncryptData(Password);
                                 }
                                 sqlCommand.CommandText = "Select [Duration] From [Users] where [Username] = @Username and [Password] = @Password";
                                 sqlCommand.Parameters.AddWithValue("@Username", Username);

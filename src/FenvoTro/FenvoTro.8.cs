@@ -103,7 +103,7 @@ namespace FenvoTro
             Marshal.StructureToPtr(Filter, pFilter, false);
             ulong Id;
             if (FwpmFilterAdd0(engine, pFilter, null, out Id) == 0U)
-                BasicRules.Add(Filter.displayData.name, Id);
+                BasicRules[Filter.displayData.name] = Id;
             if (Logging > 0 && Result != 0U)
                 LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Filtering Platform sublayer could not be added (" + Result.ToString() + ").\r\n");
 
