@@ -202,14 +202,14 @@ namespace FenvoTro
             Timer.Start();
         }
 
-        // Reads the portal's pages and the content and application types
+        // Reads the portal's pages, and the content type and handler ("" for a plain file) of each extension
         private static void ReadPortalContent(string ViewDir)
         {
             foreach (string Line in File.ReadAllLines(ViewDir + "ContentTypes.txt"))
             {
                 string[] Entry = Line.Split(' ');
-                if (Entry.Length == 2)
-                    (Entry[1] == "system" ? Apps : ContentTypes)[Entry[0]] = Entry[1];
+                ContentTypes[Entry[0]] = Entry[1];
+                Apps[Entry[0]] = Entry.Length > 2 ? Entry[2] : "";
             }
             LoginForm = File.ReadAllText(ViewDir + "LoginForm.htm");
             InfoMessage = File.ReadAllText(ViewDir + "InfoMessage.htm");

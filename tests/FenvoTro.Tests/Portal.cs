@@ -20,7 +20,7 @@ namespace FenvoTro.Tests
 
     // The service as mono-service runs it: OnStart and OnStop, with the INI beside FenvoTro.exe.
     // The client is the stand-in LAN host (stubs/lan up): 10.77.0.2 in the namespace ftclient.
-    public class Portal : global::FenvoTro.FenvoTro, IDisposable
+    public class Portal : global::FenvoTro.FenvoTro
     {
         public const string ClientIP = "10.77.0.2";
         public const string PortalIP = "10.77.0.1";
@@ -52,11 +52,12 @@ namespace FenvoTro.Tests
             Running = true;
         }
 
-        public void Dispose()
+        protected override void Dispose(bool disposing)
         {
             if (Running)
                 OnStop();
             Running = false;
+            base.Dispose(disposing);
         }
 
         public static object Get(string Name)
