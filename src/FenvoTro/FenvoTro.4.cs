@@ -45,7 +45,7 @@ namespace FenvoTro
                     {
                         FwpmFilterDeleteById0(engine, Conversions.ToULong(Row[5]));
                     }
-                    if (AcctEnabled)
+                    if (AcctEnabled && Row[3] != Convert.DBNull)
                     {
                         int Secs;
                         Secs = (int)(Math.Round(DateAndTime.Now.Subtract(DateTime.Parse(Row[3].ToString())).TotalSeconds));

@@ -319,7 +319,7 @@ namespace FenvoTro
                 else if (Key[2] == "ipaddr")
                     Data = IPAddress.Parse(Conversions.ToString(Attr.Value)).GetAddressBytes();
                 else
-                    Data = Encoding.UTF8.GetBytes(Conversions.ToString(Attr.Value));
+                    Data = Encoding.UTF8.GetBytes(Convert.ToString(Attr.Value));
                 if (Data.Length == 0 || Conversions.ToString(Attr.Key) == "1|2|string")
                     continue;
                 byte[] Value = RADIUSAttribute(Conversions.ToInteger(Key[1]), Data);
