@@ -450,6 +450,7 @@ namespace FenvoTro
 							array = (byte[])Utils.CopyArray(array, new byte[array3.Length + bytes.Length - 1 + 1]);
 							Array.Copy(array3, 20, array, 20, array3.Length - 20);
 							Array.Copy(bytes, 0, array, array3.Length, bytes.Length);
+							Array.Copy(packet, 4, array, 4, 16);
 							Array.Copy(FenvoTro.getMd5Hash(array), 0, array3, 4, 16);
 							FenvoTro.RadAuthListener.Send(array3, array3.Length, endpoint, port);
 						}

@@ -35,14 +35,6 @@ namespace NETCONLib
             get;
         }
 
-        [System.Runtime.InteropServices.DispId(2)]
-        string Name
-        {
-            [return: MarshalAs(UnmanagedType.BStr)]
-            [System.Runtime.InteropServices.DispId(2)]
-            get;
-        }
-
         [System.Runtime.InteropServices.DispId(3)]
         string DeviceName
         {
@@ -59,13 +51,6 @@ namespace NETCONLib
     ]
     public interface INetSharingConfiguration
     {
-        [System.Runtime.InteropServices.DispId(1)]
-        bool SharingEnabled
-        {
-            [System.Runtime.InteropServices.DispId(1)]
-            get;
-        }
-
         [System.Runtime.InteropServices.DispId(3)]
         void DisableSharing();
 

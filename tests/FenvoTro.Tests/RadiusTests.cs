@@ -68,7 +68,7 @@ namespace FenvoTro.Tests
                 Assert.Contains("You are logged in", Portal.Login("fenvo", "radpass"));
                 string SessionId = (string)new ArrayList(((Hashtable)Portal.Get("SessionIDs")).Keys)[0];
                 string Ack = Portal.Run("sh", "-c \"echo 'Acct-Session-Id = " + SessionId + "' | radclient -x -r 1 -t 5 127.0.0.1:3799 disconnect testing123\"");
-                Assert.Contains("Received Disconnect-ACK", Ack);
+                Assert.Matches(@"Received Disconnect-ACK Id \d+ from 127\.0\.0\.1:3799", Ack);
                 Assert.Equal(0, Portal.ClientRow()["authorized"]);
                 Assert.Contains("Disconnecting active session due to disconnect request from RADIUS server - (" + Portal.ClientIP + ")", Portal.Log());
                 Assert.True(Portal.WaitFor(() => RadiusLog().Contains("Acct-Status-Type = Stop")));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
@@ -25,6 +26,7 @@ namespace FenvoTro.Tests
         [Fact]
         public void StartedServiceRedirectsANewClientToTheLoginFormAndStopEndsTheListeners()
         {
+            Stubs.HNetShare.Connection Sharing;
             using (var Service = new Portal())
             {
                 Assert.Contains("is being started", Portal.Log());
@@ -34,7 +36,11 @@ namespace FenvoTro.Tests
                 Assert.Contains("Location: http://" + Portal.PortalIP + "/tslogin?host=192.0.2.80/page", Reply);
                 Assert.Contains("name=\"Password\"", Portal.Client("http://" + Portal.PortalIP + "/tslogin"));
                 Assert.True(Portal.WaitFor(() => Portal.Log().Contains("New Client entry added: " + Portal.ClientIP + " (")));
+                Sharing = (Stubs.HNetShare.Connection)((IDictionary)Portal.Get("ConnPropList"))[Portal.Get("PrivateNetworkGUID")];
+                Assert.True(Sharing.SharingEnabled);
+                Assert.Equal(NETCONLib.tagSHARINGCONNECTIONTYPE.ICSSHARINGTYPE_PRIVATE, Sharing.SharingConnectionType);
             }
+            Assert.False(Sharing.SharingEnabled);
             Assert.False(Listening(80));
             using (var Dns = new UdpClient(53))
             {
