@@ -38,9 +38,7 @@ namespace FenvoTro
             if (Read_Settings(true) == 1)
             {
                 WritetoEventLog("Settings could not be read from " + sINIFile + " (PublicNetwork and PrivateNetwork are needed). The service is stopping.", EventLogEntryType.Error);
-                ExitCode = 1;
-                new Thread(Stop).Start();
-                return;
+                throw new InvalidOperationException("Settings could not be read from " + sINIFile + ".");
             }
 
             Freeware = true;

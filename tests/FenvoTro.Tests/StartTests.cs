@@ -48,15 +48,12 @@ namespace FenvoTro.Tests
         }
 
         [Fact]
-        public void WithoutPrivateNetworkTheServiceLogsToTheEventLogAndStops()
+        public void WithoutPrivateNetworkTheServiceLogsToTheEventLogAndDoesNotStart()
         {
-            using (var Service = new Portal("PrivateNetwork="))
-            {
-                Assert.False(Listening(80));
-                string EventLog = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring("local:".Length);
-                Assert.True(Portal.WaitFor(() => Directory.GetFiles(EventLog, "*.log", SearchOption.AllDirectories).Length > 0));
-                Assert.Contains(Directory.GetFiles(EventLog, "*.log", SearchOption.AllDirectories), File => System.IO.File.ReadAllText(File).Contains("PublicNetwork and PrivateNetwork are needed"));
-            }
+            Assert.Throws<InvalidOperationException>(() => new Portal("PrivateNetwork="));
+            Assert.False(Listening(80));
+            string EventLog = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring("local:".Length);
+            Assert.Contains(Directory.GetFiles(EventLog, "*.log", SearchOption.AllDirectories), Entry => File.ReadAllText(Entry).Contains("PublicNetwork and PrivateNetwork are needed"));
         }
 
         [Fact]
