@@ -502,11 +502,7 @@ namespace FenvoTro
 				{
 					return false;
 				}
-				byte[] data = new byte[length + secret.Length];
-				Array.Copy(packet, 0, data, 0, length);
-				Array.Clear(data, 4, 16);
-				Array.Copy(secret, 0, data, length, secret.Length);
-				byte[] hash = FenvoTro.getMd5Hash(data);
+				byte[] hash = FenvoTro.RADIUSAuthenticator(packet, length, new byte[16], secret);
 				int diff = 0;
 				for (int i = 0; i < 16; i++)
 				{
