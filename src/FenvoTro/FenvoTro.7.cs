@@ -447,11 +447,7 @@ namespace FenvoTro
 								array[0] = 42;
 								array3[0] = 42;
 							}
-							array = (byte[])Utils.CopyArray(array, new byte[array3.Length + bytes.Length - 1 + 1]);
-							Array.Copy(array3, 20, array, 20, array3.Length - 20);
-							Array.Copy(bytes, 0, array, array3.Length, bytes.Length);
-							Array.Copy(packet, 4, array, 4, 16);
-							Array.Copy(FenvoTro.getMd5Hash(array), 0, array3, 4, 16);
+							Array.Copy(FenvoTro.RADIUSAuthenticator(array, array3.Length, FenvoTro.GetBytes(packet, 4, 16), bytes), 0, array3, 4, 16);
 							FenvoTro.RadAuthListener.Send(array3, array3.Length, endpoint, port);
 						}
 						else
