@@ -181,6 +181,8 @@ namespace FenvoTro
 									StreamWriter streamWriter4 = FenvoTro.writer;
 									FenvoTro.LogWriter(streamWriter4, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Redirecting unauthorized client " + ReceivedDNSPacket.sendto + " to HotSpot login page.\r\n");
 								}
+								array2[8] = 0;
+								array2[9] = 2;
 								array2[12] = Conversions.ToByte(Conversion.Int(NewLateBinding.LateGet(NewLateBinding.LateGet(FenvoTro.ScopeAddress, null, "Split", new object[]
 								{
 									"."

@@ -57,12 +57,12 @@ namespace FenvoTro.Tests
         }
 
         [Fact]
-        public void AClientNotLoggedInGetsThePortalAddressForAnyNameWithDNSTTL()
+        public void AClientNotLoggedInGetsThePortalAddressForAnyNameForTwoSeconds()
         {
             using (var Service = new Portal("DNSTTL=1234"))
             {
                 string Answer = Portal.Run("ip", "netns exec ftclient dig +noedns +tries=1 +time=3 @" + Portal.PortalIP + " www.example.com");
-                Assert.Matches(@"www\.example\.com\.\s+1234\s+IN\s+A\s+10\.77\.0\.1", Answer);
+                Assert.Matches(@"www\.example\.com\.\s+2\s+IN\s+A\s+10\.77\.0\.1", Answer);
             }
         }
     }
