@@ -13,13 +13,13 @@ static uint64_t filters[MAX_FILTERS];
 
 uint32_t FwpmEngineOpen0(const void *server, uint32_t authn, void *identity, const void *session, void **engine)
 {
-    *engine = malloc(1); /* the service frees the handle with Marshal.FreeHGlobal */
+    *engine = malloc(1); /* a handle that FwpmEngineClose0 releases */
     return 0;
 }
 
-uint32_t FwpmEngineClose0(void **engine)
+uint32_t FwpmEngineClose0(void *engine)
 {
-    *engine = 0;
+    free(engine);
     return 0;
 }
 

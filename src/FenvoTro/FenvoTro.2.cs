@@ -52,6 +52,7 @@ namespace FenvoTro {
             catch (Exception exception2)
             {
                 ProjectData.SetProjectError(exception2);
+                Updating = false;
                 ProjectData.ClearProjectError();
             }
 
@@ -171,6 +172,7 @@ namespace FenvoTro {
                             ProjectData.SetProjectError(exception);
                             ProjectData.ClearProjectError();
                         }
+                        pingSender.Dispose();
                     }
                 }
                 catch (Exception exception2)
@@ -245,8 +247,8 @@ namespace FenvoTro {
                                 LogWriter(writer, Conversions.ToString(DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Client entry cleared due to idle timeout expiry: " + Conversions.ToString(ARPCache[RuntimeHelpers.GetObjectValue(IdleObject.Key)]) + " (" + Conversions.ToString(IdleObject.Key) + ")" + "\r\n"));
                                 IdleCache.Remove(IdleObject.Key.ToString()); if (BlacklistEP)
                                 {
-                                    FirstFailureTable.Remove(IdleObject.Value.ToString());
-                                    FailureCountTable.Remove(IdleObject.Value.ToString());
+                                    FirstFailureTable.Remove(Conversions.ToString(ARPCache[RuntimeHelpers.GetObjectValue(IdleObject.Key)]));
+                                    FailureCountTable.Remove(Conversions.ToString(ARPCache[RuntimeHelpers.GetObjectValue(IdleObject.Key)]));
                                 }
                                 RemoveFromARPTable(Conversions.ToString(IdleObject.Key));
                                 Clear(Conversions.ToString(ARPCache[RuntimeHelpers.GetObjectValue(IdleObject.Key)]), 4);

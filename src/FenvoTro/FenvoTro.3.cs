@@ -462,6 +462,8 @@ namespace FenvoTro
                 pFilter = Marshal.AllocHGlobal(Size2);
                 Marshal.StructureToPtr(Filter, pFilter, false);
                 Result = FwpmFilterAdd0(engine, pFilter, null, out Id);
+                Marshal.FreeHGlobal(pFilter);
+                Marshal.FreeHGlobal(lpMem);
                 if (Result == 0U)
                 {
                     Wait();
@@ -567,6 +569,7 @@ namespace FenvoTro
                 {
                     LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff - ") + "Debug Message (Authorize) : " + ex.Message.Replace("\r\n", " ") + "\r\n");
                 }
+                Updating = false;
             }
 
             return Macaddr;

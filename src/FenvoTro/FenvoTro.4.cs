@@ -109,6 +109,7 @@ namespace FenvoTro
                 {
                     LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message (Clear) : " + Issue.Message.Replace("\r\n", " ") + "\r\n");
                 }
+                Updating = false;
                 ProjectData.ClearProjectError();
             }
         }
@@ -540,6 +541,7 @@ namespace FenvoTro
                 ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
+            p.Dispose();
             if (PortList[IPAddr + ":" + Prt + ":" + Procotol] != null)
             {
                 SocketUsed = (string)(PortList[IPAddr + ":" + Prt + ":" + Procotol]);
@@ -584,7 +586,8 @@ namespace FenvoTro
                     {
                         SessionInfo SInfo;
                         int Secs;
-                        SInfo = GetSessionInfo(Conversions.ToString(row["macaddress"]), false);
+                        SInfo.Authorized = Conversions.ToDate(row["connected"]);
+                        SInfo.Username = Conversions.ToString(row["username"]);
                         Secs = (int)(Math.Round(DateAndTime.Now.Subtract(SInfo.Authorized).TotalSeconds));
                         var Packet = new Hashtable();
                         string SessionId;
@@ -626,6 +629,7 @@ namespace FenvoTro
                     row["authorized"] = 0;
                     row["connected"] = global::System.DBNull.Value;
                     row["authorizedtime"] = 0;
+                    row["filterid"] = 0;
                     UpdateGUI("AddSession", Conversions.ToString(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(row["macaddress"], ";"), row["ipaddress"]), ";N/A;N/A;N/A")));
                 }
             }

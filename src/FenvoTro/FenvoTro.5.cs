@@ -26,7 +26,9 @@ namespace FenvoTro
                 {
                     string reqStr = "";
                     StringBuilder stringBuilder = new StringBuilder();
-                    byte[] clientData = new byte[1024];
+                    byte[] clientData = new byte[16384]; // a whole TLS record, so that no read data stays behind in sslStream
+                    Decoder decoder = Encoding.UTF8.GetDecoder(); // keeps a character that two reads split
+                    char[] chars = new char[Encoding.UTF8.GetMaxCharCount(clientData.Length)];
 
                     try
                     {
@@ -36,7 +38,7 @@ namespace FenvoTro
 
                             try
                             {
-                                sslStream.AuthenticateAsServer(ServerCert, false, SslProtocols.Tls, false);
+                                sslStream.AuthenticateAsServer(ServerCert, false, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, false);
                                 sslStream.ReadTimeout = 5000;
                                 sslStream.WriteTimeout = 5000;
                             }
@@ -65,7 +67,7 @@ namespace FenvoTro
                                 do
                                 {
                                     var bytes = sslStream.Read(clientData, 0, clientData.Length);
-                                    stringBuilder.AppendFormat("{0}", Encoding.UTF8.GetString(clientData, 0, bytes));
+                                    stringBuilder.Append(chars, 0, decoder.GetChars(clientData, 0, bytes, chars, 0));
                                     System.Threading.Thread.Sleep(150);
                                 } while (MyHTTPclient.Available != 0);
                             }
@@ -81,7 +83,7 @@ namespace FenvoTro
                                 do
                                 {
                                     var bytes = serverSockStream.Read(clientData, 0, clientData.Length);
-                                    stringBuilder.AppendFormat("{0}", Encoding.UTF8.GetString(clientData, 0, bytes));
+                                    stringBuilder.Append(chars, 0, decoder.GetChars(clientData, 0, bytes, chars, 0));
                                     System.Threading.Thread.Sleep(150);
                                 } while (serverSockStream.DataAvailable);
                             }
@@ -127,7 +129,7 @@ namespace FenvoTro
                                     {
                                         if (myReqStr.Contains("?") && myReqStr.Contains("="))
                                         {
-                                            hostheader = myReqStr.Split('?').GetValue(1).ToString().Split('=').GetValue(1).ToString().Trim();
+                                            hostheader = WebUtility.HtmlEncode(myReqStr.Split('?').GetValue(1).ToString().Split('=').GetValue(1).ToString().Trim().Replace("'", "%27"));
                                             myReqStr = myReqStr.Split('?').GetValue(0).ToString().Trim();
                                         }
                                     }

@@ -349,7 +349,7 @@ namespace FenvoTro
 
 									if (Regex.IsMatch(htmlReq, @"&Host=([^&]+)", RegexOptions.IgnoreCase))
 									{
-										InternetHost = Regex.Match(htmlReq, @"&Host=([^&]+)", RegexOptions.IgnoreCase).Groups[1].Value;
+										InternetHost = WebUtility.HtmlEncode(Regex.Match(htmlReq, @"&Host=([^&]+)", RegexOptions.IgnoreCase).Groups[1].Value.Replace("'", "%27"));
 									}
 									
 									if (FenvoTro.UseRADIUSAuth)
@@ -599,10 +599,9 @@ namespace FenvoTro
 								sysExec.StartInfo = cgiStart;
 								sysExec.Start();
 								
-								while (!sysExec.StandardOutput.EndOfStream)
-								{
-									sysExecReply += sysExec.StandardOutput.ReadLine();
-								}
+								sysExecReply = sysExec.StandardOutput.ReadToEnd();
+								sysExec.WaitForExit();
+								sysExec.Dispose();
 								
 								htmlc = Encoding.UTF8.GetBytes(sysExecReply);
 								

@@ -70,7 +70,7 @@ namespace FenvoTro
 								0,
 								1,
 								0,
-								(byte)num6,
+								(byte)num5,
 								0,
 								0,
 								56,
@@ -422,21 +422,18 @@ namespace FenvoTro
 									break;
 								}
 							}
-							if (!flag)
+							if (!flag && hashtable.ContainsKey("ietf|44") && FenvoTro.SessionIDs.ContainsKey(hashtable["ietf|44"]))
 							{
-								if (Conversions.ToBoolean(hashtable.ContainsKey("ietf|44")))
+								string text3 = Conversions.ToString(hashtable["ietf|44"]);
+								string text4 = Conversions.ToString(FenvoTro.SessionIDs[text3]);
+								if (FenvoTro.Logging != 0)
 								{
-									string text3 = Conversions.ToString(hashtable["ietf|44"]);
-									string text4 = Conversions.ToString(FenvoTro.SessionIDs[text3]);
-									if (FenvoTro.Logging != 0)
-									{
-										StreamWriter streamWriter2 = FenvoTro.writer;
-										DateTime now2 = DateAndTime.Now;
-										FenvoTro.LogWriter(streamWriter2, now2.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Disconnecting active session due to disconnect request from RADIUS server - (" + text4 + ")\r\n");
-									}
-									FenvoTro.SessionIDs.Remove(text3);
-									FenvoTro.Clear(text4, 6);
+									StreamWriter streamWriter2 = FenvoTro.writer;
+									DateTime now2 = DateAndTime.Now;
+									FenvoTro.LogWriter(streamWriter2, now2.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Disconnecting active session due to disconnect request from RADIUS server - (" + text4 + ")\r\n");
 								}
+								FenvoTro.SessionIDs.Remove(text3);
+								FenvoTro.Clear(text4, 6);
 							}
 							else
 							{
@@ -444,7 +441,7 @@ namespace FenvoTro
 								{
 									StreamWriter streamWriter3 = FenvoTro.writer;
 									DateTime now2 = DateAndTime.Now;
-									FenvoTro.LogWriter(streamWriter3, now2.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Disconnect reuqest does not contain Acct-Session-Id attribute, sending Disconnect-NAK.\r\n");
+									FenvoTro.LogWriter(streamWriter3, now2.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Disconnect reuqest does not contain the Acct-Session-Id of an active session, sending Disconnect-NAK.\r\n");
 								}
 								array[0] = 42;
 								array3[0] = 42;

@@ -43,7 +43,7 @@ namespace FenvoTro
         [DllImport("fwpuclnt.dll", SetLastError = true)]
         private static extern uint FwpmEngineOpen0([In] string serverName, [In] uint authnService, [In] IntPtr authIdentity, [In] IntPtr session, out IntPtr engineHandle);
         [DllImport("fwpuclnt.dll", SetLastError = true)]
-        private static extern uint FwpmEngineClose0([In] ref IntPtr engineHandle);
+        private static extern uint FwpmEngineClose0([In] IntPtr engineHandle);
         [DllImport("fwpuclnt.dll", SetLastError = true)]
         private static extern uint FwpmSubLayerAdd0([In] IntPtr engineHandle, [In] IntPtr subLayer, [In] IntPtr sd);
         [DllImport("fwpuclnt.dll", SetLastError = true)]
@@ -428,6 +428,7 @@ namespace FenvoTro
                         }
                         catch (Exception excep)
                         {
+                            LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message (CheckTables) : " + excep.Message.Replace("\r\n", " ") + "\r\n");
                         }
 
                         cmd.CommandText = "Select Count(*) From (SELECT distinct tbl_name FROM sqlite_master where tbl_name = 'Sessions')";
@@ -443,6 +444,7 @@ namespace FenvoTro
                         }
                         catch (Exception excep)
                         {
+                            LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message (CheckTables) : " + excep.Message.Replace("\r\n", " ") + "\r\n");
                         }
                     }
                 }
@@ -625,7 +627,7 @@ namespace FenvoTro
 
             try
             {
-                Marshal.FreeHGlobal(engine);
+                FwpmEngineClose0(engine);
                 engine = IntPtr.Zero;
             }
             catch (Exception excep)

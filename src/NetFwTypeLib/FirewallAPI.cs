@@ -43,6 +43,12 @@ namespace NetFwTypeLib
     ]
     public interface INetFwProfile
     {
+        [System.Runtime.InteropServices.DispId(1)]
+        int Type
+        {
+            [System.Runtime.InteropServices.DispId(1)]
+            get;
+        }
         [System.Runtime.InteropServices.DispId(2)]
         bool FirewallEnabled
         {

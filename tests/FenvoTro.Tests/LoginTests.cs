@@ -16,6 +16,7 @@ namespace FenvoTro.Tests
             {
                 Portal.AddUser("guest", "secret", 7200);
                 Portal.WaitClient();
+                Assert.Contains("value=\"&lt;b&gt;%27\"", Portal.Client("'http://" + Portal.PortalIP + "/tslogin?host=%3Cb%3E%27'"));
                 string Refused = Portal.Login("guest", "wrong");
                 Assert.Contains("Hotspot Login - Authentication failed", Refused);
                 Assert.Equal(0, Portal.ClientRow()["authorized"]);
@@ -30,6 +31,10 @@ namespace FenvoTro.Tests
                 Assert.Equal("guest", Row["username"]);
                 Assert.NotEqual(0UL, Row["filterid"]);
                 Assert.Contains("Client authorized: " + Row["macaddress"] + " (" + Portal.ClientIP + "); guest [7200]", Portal.Log());
+
+                // the host to return to goes into the pages HTML-escaped
+                Portal.Client("http://" + Portal.PortalIP + "/logout");
+                Assert.Contains("newPopup('http://&lt;b&gt;%27)')", Portal.Client("-d Username=guest -d Password=secret --data-raw \"Host=<b>')\" http://" + Portal.PortalIP + "/tslogin"));
             }
         }
 
@@ -93,14 +98,15 @@ namespace FenvoTro.Tests
         }
 
         [Fact]
-        public void TheTimerClearsASessionAfterItsAuthorizedTime()
+        public void TheTimerClearsASessionAfterItsAuthorizedTimeAndStopsItsAccounting()
         {
-            using (var Service = new Portal())
+            using (var Service = new Portal("AcctEnabled=1", "RADIUSAcctSecret=" + new Simple3Des("FenvoTro").EncryptData("testing123")))
             {
                 Portal.AddUser("guest", "secret", 2);
                 Portal.WaitClient();
                 Assert.Contains("You are logged in", Portal.Login("guest", "secret"));
                 Assert.True(Portal.WaitFor(() => Portal.Log().Contains("Client access disabled due to session timeout expiry: " + Portal.ClientIP)));
+                Assert.True(Portal.WaitFor(() => Portal.Log().Contains("RADIUS Accounting Stop for guest : acknowledged")));
                 Assert.Equal(0, Portal.ClientRow()["authorized"]);
             }
         }

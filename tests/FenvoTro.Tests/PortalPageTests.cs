@@ -109,9 +109,13 @@ namespace FenvoTro.Tests
         {
             using (var Service = new Portal("TLSEnabled=1", "ServerCert=" + Environment.GetEnvironmentVariable("SERVER_CERT")))
             {
-                string Reply = Portal.Client("-k --tlsv1.0 --tls-max 1.0 --ciphers DEFAULT@SECLEVEL=0 https://" + Portal.PortalIP + "/tslogin");
+                string Reply = Portal.Client("-k https://" + Portal.PortalIP + "/tslogin");
                 Assert.Contains("name=\"Password\"", Reply);
                 Assert.Contains("Location: https://" + Portal.PortalIP + "/tslogin", Portal.Client("-H 'Host: www.example.test' " + PortalUrl + "/"));
+                // a login whose request is longer than one read
+                Portal.AddUser("guest", "secret", 3600);
+                Portal.WaitClient();
+                Assert.Contains("You are logged in", Portal.Client("-k -H 'X-Pad: " + new string('a', 1500) + "' -d Username=guest -d Password=secret https://" + Portal.PortalIP + "/tslogin"));
             }
         }
     }

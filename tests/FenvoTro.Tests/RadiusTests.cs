@@ -17,6 +17,11 @@ namespace FenvoTro.Tests
                 return new StreamReader(Stream).ReadToEnd();
         }
 
+        private static string Disconnect(string Attribute)
+        {
+            return Portal.Run("sh", "-c \"echo '" + Attribute + "' | radclient -x -r 1 -t 5 127.0.0.1:3799 disconnect testing123\"");
+        }
+
         private static Portal Start(params string[] Settings)
         {
             var Service = new Portal(Settings.Length > 0 ? Settings : new[] { "UseRADIUSAuth=1", "AcctEnabled=1", "RADIUSAuthSecret=" + Secret, "RADIUSAcctSecret=" + Secret });
@@ -37,6 +42,11 @@ namespace FenvoTro.Tests
                 Assert.True(Portal.WaitFor(() => RadiusLog().Contains("Acct-Session-Id = \"" + SessionId + "\"")));
                 Assert.Contains("Acct-Status-Type = Start", RadiusLog());
                 Assert.True(Portal.WaitFor(() => Portal.Log().Contains("RADIUS Accounting Start for fenvo : acknowledged")));
+
+                // the same login twice at once: both starts get one Acct-Session-Id, and the service goes on
+                Portal.Client("http://" + Portal.PortalIP + "/logout");
+                Portal.Run("ip", "netns exec ftclient sh -c 'for i in 1 2; do curl -s -m 10 -d Username=fenvo -d Password=radpass http://" + Portal.PortalIP + "/tslogin & done; wait'");
+                Assert.Contains("Logged out", Portal.Client("http://" + Portal.PortalIP + "/logout"));
             }
         }
 
@@ -61,13 +71,16 @@ namespace FenvoTro.Tests
         }
 
         [Fact]
-        public void ADisconnectRequestForAnAccountedSessionClearsTheClientAndStopsItsAccounting()
+        public void ADisconnectRequestForAnAccountedSessionClearsTheClientAndStopsItsAccountingAndAnyOtherIsRefused()
         {
             using (var Service = Start())
             {
                 Assert.Contains("You are logged in", Portal.Login("fenvo", "radpass"));
                 string SessionId = (string)new ArrayList(((Hashtable)Portal.Get("SessionIDs")).Keys)[0];
-                string Ack = Portal.Run("sh", "-c \"echo 'Acct-Session-Id = " + SessionId + "' | radclient -x -r 1 -t 5 127.0.0.1:3799 disconnect testing123\"");
+                Assert.Contains("Received Disconnect-NAK", Disconnect("User-Name = fenvo"));
+                Assert.Contains("Received Disconnect-NAK", Disconnect("Acct-Session-Id = unknown"));
+                Assert.Equal(1, Portal.ClientRow()["authorized"]);
+                string Ack = Disconnect("Acct-Session-Id = " + SessionId);
                 Assert.Matches(@"Received Disconnect-ACK Id \d+ from 127\.0\.0\.1:3799", Ack);
                 Assert.Equal(0, Portal.ClientRow()["authorized"]);
                 Assert.Contains("Disconnecting active session due to disconnect request from RADIUS server - (" + Portal.ClientIP + ")", Portal.Log());
