@@ -462,6 +462,7 @@ namespace FenvoTro
                 pFilter = Marshal.AllocHGlobal(Size2);
                 Marshal.StructureToPtr(Filter, pFilter, false);
                 Result = FwpmFilterAdd0(engine, pFilter, null, out Id);
+                Marshal.DestroyStructure(pFilter, typeof(FWPM_FILTER0));
                 Marshal.FreeHGlobal(pFilter);
                 Marshal.FreeHGlobal(lpMem);
                 if (Result == 0U)
