@@ -1,7 +1,7 @@
 /* Stand-in for the Windows Filtering Platform client library fwpuclnt.dll.
  * It answers success to the six calls the service makes, hands out filter ids
  * and forgets them on delete. It does not filter any traffic.
- * Built by .ci/run: gcc -shared -fPIC -o libfwpuclnt.so stubs/fwpuclnt.c */
+ * Built by FenvoTro.csproj: gcc -shared -fPIC -o obj/libfwpuclnt.so ../../stubs/fwpuclnt.c */
 #include <stdint.h>
 #include <stdlib.h>
 
