@@ -508,7 +508,7 @@ namespace FenvoTro
 		}
 
 		[StructLayout(LayoutKind.Explicit)]
-		public struct Anonymous_0378e134_6e84_4e34_b1e9_a3932646930f
+		public struct FWPM_FILTER0_UNION
 		{
 			[FieldOffset(0)]
 			public ulong rawContext;
@@ -517,7 +517,7 @@ namespace FenvoTro
 		}
 
 		[StructLayout(LayoutKind.Explicit)]
-		public struct Anonymous_46231cb1_e648_46bf_8f9d_9bc18a667f94
+		public struct FWPM_ACTION0_UNION
 		{
 			[FieldOffset(0)]
 			public Guid filterType;
@@ -526,7 +526,7 @@ namespace FenvoTro
 		}
 
 		[StructLayout(LayoutKind.Explicit)]
-		public struct Anonymous_dbc8b4c9_cf0d_49c0_83a8_547d6149be27
+		public struct FWP_VALUE0_UNION
 		{
 			[FieldOffset(0)]
 			public byte uint8;
@@ -565,7 +565,7 @@ namespace FenvoTro
 		}
 
 		[StructLayout(LayoutKind.Explicit)]
-		public struct Anonymous_f598b453_e559_4f6e_a0dc_933c229067f3
+		public struct FWP_CONDITION_VALUE0_UNION
 		{
 			[FieldOffset(0)]
 			public byte uint8;
@@ -614,7 +614,7 @@ namespace FenvoTro
 		public struct FWPM_ACTION0
 		{
 			public uint type;
-			public Anonymous_46231cb1_e648_46bf_8f9d_9bc18a667f94 Union1;
+			public FWPM_ACTION0_UNION Union1;
 		}
 		public struct FWPM_DISPLAY_DATA0
 		{
@@ -636,7 +636,7 @@ namespace FenvoTro
 			public uint numFilterConditions;
 			public IntPtr filterCondition;
 			public FWPM_ACTION0 action;
-			public Anonymous_0378e134_6e84_4e34_b1e9_a3932646930f Union1;
+			public FWPM_FILTER0_UNION Union1;
 			public IntPtr reserved;
 			public ulong filterId;
 			public FWP_VALUE0 effectiveWeight;
@@ -676,7 +676,7 @@ namespace FenvoTro
 		public struct FWP_CONDITION_VALUE0
 		{
 			public FWP_DATA_TYPE type;
-			public Anonymous_f598b453_e559_4f6e_a0dc_933c229067f3 Union1;
+			public FWP_CONDITION_VALUE0_UNION Union1;
 		}
 		public enum FWP_DATA_TYPE
 		{
@@ -728,7 +728,7 @@ namespace FenvoTro
 		public struct FWP_VALUE0
 		{
 			public FWP_DATA_TYPE type;
-			public Anonymous_dbc8b4c9_cf0d_49c0_83a8_547d6149be27 Union1;
+			public FWP_VALUE0_UNION Union1;
 		}
 	}
 }
