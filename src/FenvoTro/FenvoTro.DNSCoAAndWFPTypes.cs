@@ -55,22 +55,20 @@ namespace FenvoTro
 				try
 				{
 					byte[] message = ReceivedDNSPacket.message;
-					byte[] array = message;
-					array[11] = 0;
-					int num5 = FenvoTro.GetInt(0, 0, message[message.Length - 2], message[message.Length - 1]);
-					int num6 = FenvoTro.GetInt(0, 0, message[message.Length - 4], message[message.Length - 3]);
-					if (num5 == 1)
+					message[11] = 0;
+					int queryClass = FenvoTro.GetInt(0, 0, message[message.Length - 2], message[message.Length - 1]);
+					if (queryClass == 1)
 					{
 						checked
 						{
-							byte[] array2 = new byte[16]
+							byte[] answer = new byte[16]
 							{
 								192,
 								12,
 								0,
 								1,
 								0,
-								(byte)num5,
+								(byte)queryClass,
 								0,
 								0,
 								56,
@@ -82,141 +80,79 @@ namespace FenvoTro
 								0,
 								0
 							};
-							byte[] array3 = array2;
-							Array.Copy(FenvoTro.TTLValue, 0, array3, 6, 4);
+							Array.Copy(FenvoTro.TTLValue, 0, answer, 6, 4);
 							if (FenvoTro.isAuthorized(ReceivedDNSPacket.sendto))
 							{
 								string pstring = Regex.Replace(Encoding.ASCII.GetString(FenvoTro.GetBytes(message, 13, checked(message.Length - 17))), "[\\x00-\\x1f]", ".");
 								string queryName = pstring.TrimEnd('.');
-								if (FenvoTro.Logging > 2 && Conversions.ToBoolean(FenvoTro.DNSLogging))
+								if (FenvoTro.Logging > 2 && FenvoTro.DNSLogging)
 								{
-									StreamWriter streamWriter = FenvoTro.writer;
-									string[] array5 = new string[8]
-									{
-										DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff"),
-										" - Forwarding DNS request from : ",
-										ReceivedDNSPacket.sendto,
-										":",
-										Conversions.ToString(ReceivedDNSPacket.sendtoport),
-										" for ",
-										queryName,
-										"\r\n"
-									};
-									FenvoTro.LogWriter(streamWriter, string.Concat(array5));
+									FenvoTro.LogWriter(FenvoTro.writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Forwarding DNS request from : " + ReceivedDNSPacket.sendto + ":" + Conversions.ToString(ReceivedDNSPacket.sendtoport) + " for " + queryName + "\r\n");
 								}
-								byte[] array6 = FenvoTro.Resolver(message);
-								if (array6 != null)
+								byte[] reply = FenvoTro.Resolver(message);
+								if (reply != null)
 								{
-									List<int> list = UDPSender.findOccurences(array6, FenvoTro.AReplyPattern);
-									int num;
-									byte[] bytes;
-									if ((num = FenvoTro.Remained(ReceivedDNSPacket.sendto, true) - 5) < 0)
+									List<int> list = UDPSender.findOccurences(reply, FenvoTro.AReplyPattern);
+									int ttl;
+									byte[] ttlBytes;
+									if ((ttl = FenvoTro.Remained(ReceivedDNSPacket.sendto, true) - 5) < 0)
 									{
-										num = 0;
+										ttl = 0;
 									}
 									else
 									{
-										if (num > 1800)
+										if (ttl > 1800)
 										{
-											num = 1800;
+											ttl = 1800;
 										}
 									}
-									bytes = BitConverter.GetBytes(num);
-									Array.Reverse(bytes);
+									ttlBytes = BitConverter.GetBytes(ttl);
+									Array.Reverse(ttlBytes);
 									foreach (int current in list)
 									{
-										if (array6[current - 1] == 192)
+										if (reply[current - 1] == 192)
 										{
-											if (FenvoTro.GetInt(array6[current + 5], array6[current + 6], array6[current + 7], array6[current + 8]) > num)
+											if (FenvoTro.GetInt(reply[current + 5], reply[current + 6], reply[current + 7], reply[current + 8]) > ttl)
 											{
-												Array.Copy(bytes, 0, array6, current + 5, 4);
+												Array.Copy(ttlBytes, 0, reply, current + 5, 4);
 											}
 										}
 									}
-									if (FenvoTro.Logging > 2 && Conversions.ToBoolean(FenvoTro.DNSLogging))
+									if (FenvoTro.Logging > 2 && FenvoTro.DNSLogging)
 									{
-										StreamWriter streamWriter2 = FenvoTro.writer;
-										string[] array7 = new string[8]
-										{
-											DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff"),
-											" - Forwarding DNS received reply to : ",
-											ReceivedDNSPacket.sendto,
-											":",
-											Conversions.ToString(ReceivedDNSPacket.sendtoport),
-											" for ",
-											queryName,
-											"\r\n"
-										};
-										FenvoTro.LogWriter(streamWriter2, string.Concat(array7));
+										FenvoTro.LogWriter(FenvoTro.writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Forwarding DNS received reply to : " + ReceivedDNSPacket.sendto + ":" + Conversions.ToString(ReceivedDNSPacket.sendtoport) + " for " + queryName + "\r\n");
 									}
-									FenvoTro.udplistener.Send(array6, array6.Length, ReceivedDNSPacket.sendto, ReceivedDNSPacket.sendtoport);
+									FenvoTro.udplistener.Send(reply, reply.Length, ReceivedDNSPacket.sendto, ReceivedDNSPacket.sendtoport);
 								}
 								else
 								{
-									array[2] = 129;
-									array[3] = 131;
-									if (FenvoTro.Logging > 1 && Conversions.ToBoolean(FenvoTro.DNSLogging))
+									message[2] = 129;
+									message[3] = 131;
+									if (FenvoTro.Logging > 1 && FenvoTro.DNSLogging)
 									{
-										StreamWriter streamWriter3 = FenvoTro.writer;
-										string[] array8 = new string[8]
-										{
-											DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff"),
-											" - DNS reply to : ",
-											ReceivedDNSPacket.sendto,
-											":",
-											Conversions.ToString(ReceivedDNSPacket.sendtoport),
-											" 'Not found' for ",
-											queryName,
-											"\r\n"
-										};
-										FenvoTro.LogWriter(streamWriter3, string.Concat(array8));
+										FenvoTro.LogWriter(FenvoTro.writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - DNS reply to : " + ReceivedDNSPacket.sendto + ":" + Conversions.ToString(ReceivedDNSPacket.sendtoport) + " 'Not found' for " + queryName + "\r\n");
 									}
-									FenvoTro.udplistener.Send(array, array.Length, ReceivedDNSPacket.sendto, ReceivedDNSPacket.sendtoport);
+									FenvoTro.udplistener.Send(message, message.Length, ReceivedDNSPacket.sendto, ReceivedDNSPacket.sendtoport);
 								}
 							}
 							else
 							{
-								if (FenvoTro.Logging > 2 && Conversions.ToBoolean(FenvoTro.DNSLogging))
+								if (FenvoTro.Logging > 2 && FenvoTro.DNSLogging)
 								{
-									StreamWriter streamWriter4 = FenvoTro.writer;
-									FenvoTro.LogWriter(streamWriter4, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Redirecting unauthorized client " + ReceivedDNSPacket.sendto + " to HotSpot login page.\r\n");
+									FenvoTro.LogWriter(FenvoTro.writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Redirecting unauthorized client " + ReceivedDNSPacket.sendto + " to HotSpot login page.\r\n");
 								}
-								array2[8] = 0;
-								array2[9] = 2;
-								array2[12] = Conversions.ToByte(Conversion.Int(NewLateBinding.LateGet(NewLateBinding.LateGet(FenvoTro.ScopeAddress, null, "Split", new object[]
-								{
-									"."
-								}, null, null, null), null, "GetValue", new object[]
-								{
-									0
-								}, null, null, null)));
-								array2[13] = Conversions.ToByte(Conversion.Int(NewLateBinding.LateGet(NewLateBinding.LateGet(FenvoTro.ScopeAddress, null, "Split", new object[]
-								{
-									"."
-								}, null, null, null), null, "GetValue", new object[]
-								{
-									1
-								}, null, null, null)));
-								array2[14] = Conversions.ToByte(Conversion.Int(NewLateBinding.LateGet(NewLateBinding.LateGet(FenvoTro.ScopeAddress, null, "Split", new object[]
-								{
-									"."
-								}, null, null, null), null, "GetValue", new object[]
-								{
-									2
-								}, null, null, null)));
-								array2[15] = Conversions.ToByte(Conversion.Int(NewLateBinding.LateGet(NewLateBinding.LateGet(FenvoTro.ScopeAddress, null, "Split", new object[]
-								{
-									"."
-								}, null, null, null), null, "GetValue", new object[]
-								{
-									3
-								}, null, null, null)));
-								array = (byte[])Utils.CopyArray(array, new byte[checked(array.Length + 15 + 1)]);
-								Array.Copy(array2, 0, array, checked(array.Length - 16), 16);
-								array[2] = 129;
-								array[3] = 128;
-								array[7] = 1;
-								FenvoTro.udplistener.Send(array, array.Length, ReceivedDNSPacket.sendto, ReceivedDNSPacket.sendtoport);
+								answer[8] = 0;
+								answer[9] = 2;
+								answer[12] = Conversions.ToByte(Conversions.ToString(FenvoTro.ScopeAddress).Split('.')[0]);
+								answer[13] = Conversions.ToByte(Conversions.ToString(FenvoTro.ScopeAddress).Split('.')[1]);
+								answer[14] = Conversions.ToByte(Conversions.ToString(FenvoTro.ScopeAddress).Split('.')[2]);
+								answer[15] = Conversions.ToByte(Conversions.ToString(FenvoTro.ScopeAddress).Split('.')[3]);
+								message = (byte[])Utils.CopyArray(message, new byte[message.Length + 16]);
+								Array.Copy(answer, 0, message, message.Length - 16, 16);
+								message[2] = 129;
+								message[3] = 128;
+								message[7] = 1;
+								FenvoTro.udplistener.Send(message, message.Length, ReceivedDNSPacket.sendto, ReceivedDNSPacket.sendtoport);
 							}
 						}
 					}
@@ -231,26 +167,23 @@ namespace FenvoTro
 					ProjectData.SetProjectError(ex);
 					ProjectData.ClearProjectError();
 				}
-				catch (NullReferenceException ex3)
+				catch (NullReferenceException ex)
 				{
-					ProjectData.SetProjectError(ex3);
+					ProjectData.SetProjectError(ex);
 					ProjectData.ClearProjectError();
 				}
-				catch (Exception ex5)
+				catch (Exception ex)
 				{
-					ProjectData.SetProjectError(ex5);
-					Exception ex6 = ex5;
-					if (FenvoTro.Logging > 2 && Conversions.ToBoolean(FenvoTro.DNSLogging))
+					ProjectData.SetProjectError(ex);
+					if (FenvoTro.Logging > 2 && FenvoTro.DNSLogging)
 					{
-						if (Conversions.ToBoolean(FenvoTro.Developer))
+						if (FenvoTro.Developer)
 						{
-							StreamWriter streamWriter5 = FenvoTro.writer;
-							FenvoTro.LogWriter(streamWriter5, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message (SendUDPPacket): " + Strings.Replace(ex6.Message, "\r\n", " ", 1, -1, CompareMethod.Binary) + "\r\n");
+							FenvoTro.LogWriter(FenvoTro.writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message (SendUDPPacket): " + Strings.Replace(ex.Message, "\r\n", " ") + "\r\n");
 						}
 						else
 						{
-							StreamWriter streamWriter6 = FenvoTro.writer;
-							FenvoTro.LogWriter(streamWriter6, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : " + Strings.Replace(ex6.Message, "\r\n", " ", 1, -1, CompareMethod.Binary) + "\r\n");
+							FenvoTro.LogWriter(FenvoTro.writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : " + Strings.Replace(ex.Message, "\r\n", " ") + "\r\n");
 						}
 					}
 					ProjectData.ClearProjectError();
@@ -264,33 +197,32 @@ namespace FenvoTro
 				{
 					try
 					{
-						int num = 0;
-						int num2 = input.Length - 1;
-						int num3 = num;
-						while (num3 <= num2)
+						int last = input.Length - 1;
+						int start = 0;
+						while (start <= last)
 						{
-							if (pattern[0] == input[num3])
+							if (pattern[0] == input[start])
 							{
-								bool flag = true;
-								int num4 = 0;
-								int num5 = num3;
-								while (num4 < pattern.Length)
+								bool found = true;
+								int p = 0;
+								int pos = start;
+								while (p < pattern.Length)
 								{
-									if (num5 >= input.Length || pattern[num4] != input[num5])
+									if (pos >= input.Length || pattern[p] != input[pos])
 									{
-										flag = false;
+										found = false;
 										break;
 									}
-									num4++;
-									num5++;
+									p++;
+									pos++;
 								}
-								if (flag)
+								if (found)
 								{
-									list.Add(num3 - 1);
-									num3 = num5;
+									list.Add(start - 1);
+									start = pos;
 								}
 							}
-							num3++;
+							start++;
 						}
 					}
 					catch (Exception ex)
