@@ -258,11 +258,13 @@ namespace FenvoTro
 						byte[] packet = ReceivedRadAuthPacket.Packet;
 						string endpoint = ReceivedRadAuthPacket.Endpoint;
 						int port = ReceivedRadAuthPacket.Port;
-						int num = 20;
-						int num2 = FenvoTro.GetInt(0, 0, packet[2], packet[3]);
-						Hashtable hashtable = new Hashtable();
+						int pos = 20;
+						int length = FenvoTro.GetInt(0, 0, packet[2], packet[3]);
+						Hashtable attributes = new Hashtable();
 						string cKey = "ietf";
-						byte[] array = new byte[]
+						int identifier = packet[1];
+						bool vendorSpecific = false;
+						byte[] reply = new byte[]
 						{
 							41,
 							packet[1],
@@ -285,125 +287,78 @@ namespace FenvoTro
 							0,
 							1
 						};
-						int num3 = (int)packet[1];
-						bool flag = false;
-						byte[] array3 = new byte[]
-						{
-							41,
-							packet[1],
-							0,
-							20,
-							0,
-							1,
-							0,
-							1,
-							0,
-							1,
-							0,
-							1,
-							0,
-							1,
-							0,
-							1,
-							0,
-							1,
-							0,
-							1
-						};
-						byte[] bytes = Encoding.ASCII.GetBytes(FenvoTro.RADIUSAcctSecret);
-						if (num2 <= packet.Length && Operators.CompareString(endpoint, FenvoTro.RADIUSAuthServer, false) == 0 && (int)packet[0] == 40 && RadAuthClass.VerifyRequestAuthenticator(packet, num2, bytes))
+						byte[] secret = Encoding.ASCII.GetBytes(FenvoTro.RADIUSAcctSecret);
+						if (length <= packet.Length && Operators.CompareString(endpoint, FenvoTro.RADIUSAuthServer, false) == 0 && packet[0] == 40 && RadAuthClass.VerifyRequestAuthenticator(packet, length, secret))
 						{
 							if (FenvoTro.Logging != 0)
 							{
-								StreamWriter streamWriter = FenvoTro.writer;
-								string[] array4 = new string[6];
-								array4[0] = "RADIUS PoD from : ";
-								array4[1] = endpoint;
-								array4[2] = ":";
-								array4[3] = Conversions.ToString(port);
-								array4[4] = " - ";
-								DateTime now = DateAndTime.Now;
-								array4[5] = now.ToString("dd.MM.yyyy HH:mm:ss.fff");
-								FenvoTro.LogWriter(streamWriter, string.Concat(array4));
-								FenvoTro.LogWriter(FenvoTro.writer, "Size            : " + Conversions.ToString(num2) + " / " + Conversions.ToString(packet.Length));
-								FenvoTro.LogWriter(FenvoTro.writer, "Identifier      : " + Conversions.ToString(num3) + "\r\n");
+								FenvoTro.LogWriter(FenvoTro.writer, "RADIUS PoD from : " + endpoint + ":" + Conversions.ToString(port) + " - " + DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff"));
+								FenvoTro.LogWriter(FenvoTro.writer, "Size            : " + Conversions.ToString(length) + " / " + Conversions.ToString(packet.Length));
+								FenvoTro.LogWriter(FenvoTro.writer, "Identifier      : " + Conversions.ToString(identifier) + "\r\n");
 							}
-							if (num2 > 4096)
+							if (length > 4096)
 							{
-								num2 = 4096;
+								length = 4096;
 							}
-							while (num != num2)
+							while (pos != length)
 							{
-								int num4 = (int)packet[num];
-								int num5 = (int)packet[num + 1];
-								if (num4 != 26)
+								int type = packet[pos];
+								int attributeLength = packet[pos + 1];
+								if (type != 26)
 								{
-									string cKey2 = cKey + "|" + Conversions.ToString(num4);
-									string text = Encoding.UTF8.GetString(packet, num + 2, num5 - 2).Trim();
-									char[] trimChars = new char[1];
-									string text2 = text.Trim(trimChars).Replace("'", "''");
-									if (Operators.CompareString(text2, "", false) != 0)
+									string key = cKey + "|" + Conversions.ToString(type);
+									string value = Encoding.UTF8.GetString(packet, pos + 2, attributeLength - 2).Trim().Trim(new char[1]).Replace("'", "''");
+									if (Operators.CompareString(value, "", false) != 0)
 									{
-										hashtable.Add(cKey2, Encoding.UTF8.GetString(packet, num + 2, num5 - 2).Trim().Trim(new char[1]).Replace("'", "''"));
+										attributes.Add(key, value);
 									}
-									num += num5;
+									pos += attributeLength;
 								}
 								else
 								{
-									flag = true;
+									vendorSpecific = true;
 									break;
 								}
 							}
-							if (!flag && hashtable.ContainsKey("ietf|44") && FenvoTro.SessionIDs.ContainsKey(hashtable["ietf|44"]))
+							if (!vendorSpecific && attributes.ContainsKey("ietf|44") && FenvoTro.SessionIDs.ContainsKey(attributes["ietf|44"]))
 							{
-								string text3 = Conversions.ToString(hashtable["ietf|44"]);
-								string text4 = Conversions.ToString(FenvoTro.SessionIDs[text3]);
+								string sessionId = Conversions.ToString(attributes["ietf|44"]);
+								string ipAddress = Conversions.ToString(FenvoTro.SessionIDs[sessionId]);
 								if (FenvoTro.Logging != 0)
 								{
-									StreamWriter streamWriter2 = FenvoTro.writer;
-									DateTime now2 = DateAndTime.Now;
-									FenvoTro.LogWriter(streamWriter2, now2.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Disconnecting active session due to disconnect request from RADIUS server - (" + text4 + ")\r\n");
+									FenvoTro.LogWriter(FenvoTro.writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Disconnecting active session due to disconnect request from RADIUS server - (" + ipAddress + ")\r\n");
 								}
-								FenvoTro.SessionIDs.Remove(text3);
-								FenvoTro.Clear(text4, 6);
+								FenvoTro.SessionIDs.Remove(sessionId);
+								FenvoTro.Clear(ipAddress, 6);
 							}
 							else
 							{
 								if (FenvoTro.Logging != 0)
 								{
-									StreamWriter streamWriter3 = FenvoTro.writer;
-									DateTime now2 = DateAndTime.Now;
-									FenvoTro.LogWriter(streamWriter3, now2.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Disconnect reuqest does not contain the Acct-Session-Id of an active session, sending Disconnect-NAK.\r\n");
+									FenvoTro.LogWriter(FenvoTro.writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Disconnect reuqest does not contain the Acct-Session-Id of an active session, sending Disconnect-NAK.\r\n");
 								}
-								array[0] = 42;
-								array3[0] = 42;
+								reply[0] = 42;
 							}
-							Array.Copy(FenvoTro.RADIUSAuthenticator(array, array3.Length, FenvoTro.GetBytes(packet, 4, 16), bytes), 0, array3, 4, 16);
-							FenvoTro.RadAuthListener.Send(array3, array3.Length, endpoint, port);
+							Array.Copy(FenvoTro.RADIUSAuthenticator(reply, reply.Length, FenvoTro.GetBytes(packet, 4, 16), secret), 0, reply, 4, 16);
+							FenvoTro.RadAuthListener.Send(reply, reply.Length, endpoint, port);
 						}
 						else
 						{
 							if (FenvoTro.Logging != 0)
 							{
-								if (num2 > packet.Length)
+								if (length > packet.Length)
 								{
-									StreamWriter streamWriter4 = FenvoTro.writer;
-									DateTime now3 = DateAndTime.Now;
-									FenvoTro.LogWriter(streamWriter4, now3.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA) Received RADIUS request has an invalid length.\r\n");
+									FenvoTro.LogWriter(FenvoTro.writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA) Received RADIUS request has an invalid length.\r\n");
 								}
 								else
 								{
 									if (Operators.CompareString(endpoint, FenvoTro.RADIUSAuthServer, false) != 0)
 									{
-										StreamWriter streamWriter5 = FenvoTro.writer;
-										DateTime now3 = DateAndTime.Now;
-										FenvoTro.LogWriter(streamWriter5, now3.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA) Ignoing RADIUS request from an unknown RADIUS server (" + endpoint + ").\r\n");
+										FenvoTro.LogWriter(FenvoTro.writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA) Ignoing RADIUS request from an unknown RADIUS server (" + endpoint + ").\r\n");
 									}
 									else
 									{
-										StreamWriter streamWriter6 = FenvoTro.writer;
-										DateTime now3 = DateAndTime.Now;
-										FenvoTro.LogWriter(streamWriter6, now3.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA) Ignoing unrecognized RADIUS request.\r\n");
+										FenvoTro.LogWriter(FenvoTro.writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA) Ignoing unrecognized RADIUS request.\r\n");
 									}
 								}
 							}
@@ -412,12 +367,9 @@ namespace FenvoTro
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex2 = ex;
 						if (FenvoTro.Logging != 0)
 						{
-							StreamWriter streamWriter7 = FenvoTro.writer;
-							DateTime now4 = DateAndTime.Now;
-							FenvoTro.LogWriter(streamWriter7, now4.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA) " + ex2.Message + "\r\n");
+							FenvoTro.LogWriter(FenvoTro.writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA) " + ex.Message + "\r\n");
 						}
 						ProjectData.ClearProjectError();
 					}
