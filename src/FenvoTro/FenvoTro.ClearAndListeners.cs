@@ -103,11 +103,9 @@ namespace FenvoTro
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception Issue;
-                Issue = ex;
                 if (Logging != 0)
                 {
-                    LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message (Clear) : " + Issue.Message.Replace("\r\n", " ") + "\r\n");
+                    LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message (Clear) : " + ex.Message.Replace("\r\n", " ") + "\r\n");
                 }
                 Updating = false;
                 ProjectData.ClearProjectError();
@@ -273,22 +271,19 @@ namespace FenvoTro
                 catch (IOException ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    var Issue = ex;
                     ProjectData.ClearProjectError();
                 }
                 catch (ThreadAbortException ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    var Issue = ex;
                     ProjectData.ClearProjectError();
                 }
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    var Issue = ex;
                     if (Logging > 2 & DNSLogging)
                     {
-                        LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message (DNS): " + Issue.Message.Replace("\r\n", " ") + "\r\n");
+                        LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message (DNS): " + ex.Message.Replace("\r\n", " ") + "\r\n");
                     }
                     ProjectData.ClearProjectError();
                 }
@@ -337,7 +332,7 @@ namespace FenvoTro
                                             EndPoint RemoteEp = DnsEp;
                                             i = rSocket.ReceiveFrom(buff, 0, buff.Length, SocketFlags.None, ref RemoteEp);
                                             DnsEp = (IPEndPoint)RemoteEp;
-                                            buff = (byte[])(Utils.CopyArray((Array)(object)buff, new byte[i - 1 + 1]));
+                                            buff = (byte[])Utils.CopyArray(buff, new byte[i]);
                                             if (buff[0] != Data[0] | buff[1] != Data[1])
                                             {
                                                 if (DateAndTime.Now.Subtract(time).TotalMilliseconds > 2000)
@@ -365,10 +360,9 @@ namespace FenvoTro
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var Issue = ex;
                 if (Logging > 2 & DNSLogging)
                 {
-                    LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message (Resolver) : " + Issue.Message.Replace("\r\n", " ") + "\r\n");
+                    LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message (Resolver) : " + ex.Message.Replace("\r\n", " ") + "\r\n");
                 }
                 ProjectData.ClearProjectError();
             }
@@ -404,16 +398,14 @@ namespace FenvoTro
                     catch (SocketException ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        var Issue = ex;
                         ProjectData.ClearProjectError();
                     }
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        var Issue = ex;
                         if (Logging > 1)
                         {
-                            LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA - Main) " + Issue.Message.Replace("\r\n", "") + "\r\n");
+                            LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA - Main) " + ex.Message.Replace("\r\n", "") + "\r\n");
                         }
                         ProjectData.ClearProjectError();
                     }
@@ -423,10 +415,9 @@ namespace FenvoTro
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var Issue = ex;
                 if (Logging > 1)
                 {
-                    LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA) " + Issue.Message.Replace("\r\n", "") + "\r\n");
+                    LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message : (Radius CoA) " + ex.Message.Replace("\r\n", "") + "\r\n");
                 }
                 ProjectData.ClearProjectError();
             }

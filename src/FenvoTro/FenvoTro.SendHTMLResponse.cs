@@ -106,9 +106,7 @@ namespace FenvoTro
 						
 						if (Proxy)
 						{
-							var arg0 = (object[])new object[1];
-							arg0[0] = InternetHost + httpRequest + RuntimeHelpers.GetObjectValue(Interaction.IIf(string.Compare(queryString, "", false) == 0, "", "?" + queryString));
-							var webReq = (System.Net.HttpWebRequest)NewLateBinding.LateGet(null, typeof(System.Net.WebRequest), "Create", arg0, null, null, null);
+							var webReq = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(InternetHost + httpRequest + Interaction.IIf(string.Compare(queryString, "", false) == 0, "", "?" + queryString));
 							
 							if (Regex.IsMatch(htmlReq, @"^Cookie:(.*)$", RegexOptions.Multiline))
 							{
@@ -487,19 +485,7 @@ namespace FenvoTro
 											{
 												FenvoTro.FailureCountTable[dstIP] = Operators.AddObject(FenvoTro.FailureCountTable[dstIP], 1);
 												
-												object s = DateAndTime.Now;
-												object[] arguments2 = { FenvoTro.FirstFailureTable[dstIP] };
-												
-												bool[] ArgumentsCopyBack = { true };
-												
-												object duration = NewLateBinding.LateGet(s, null, "Subtract", arguments2, null, null, ArgumentsCopyBack);
-												
-												if (ArgumentsCopyBack[0])
-												   {
-													FenvoTro.FirstFailureTable[dstIP] = RuntimeHelpers.GetObjectValue(arguments2[0]);
-												}
-												
-												if (Operators.ConditionalCompareObjectLessEqual(NewLateBinding.LateGet(duration, null, "TotalSeconds", new object[0], null, null, null), FenvoTro.FailurePeriod, false) && Operators.ConditionalCompareObjectGreaterEqual(FenvoTro.FailureCountTable[dstIP], FenvoTro.FailureCount, false))
+												if (DateAndTime.Now.Subtract(Conversions.ToDate(FenvoTro.FirstFailureTable[dstIP])).TotalSeconds <= FenvoTro.FailurePeriod && Operators.ConditionalCompareObjectGreaterEqual(FenvoTro.FailureCountTable[dstIP], FenvoTro.FailureCount, false))
 												{
 													
 													FenvoTro.QuarantineUnit qUnit = new FenvoTro.QuarantineUnit();
@@ -695,7 +681,7 @@ namespace FenvoTro
 												byte[] dataBuffer;
 												byte[] xy;
 												
-												dataBuffer = new byte[1024 - 1 + 1];
+												dataBuffer = new byte[1024];
 												
 												xy = Encoding.ASCII.GetBytes(responseHeader);
 												
@@ -718,7 +704,7 @@ namespace FenvoTro
 													
 													if (i < 1024)
 													{
-														dataBuffer = new byte[i - 1 + 1];
+														dataBuffer = new byte[i];
 														reqFileBReader.Read(dataBuffer, 0, i);
 														if (isSSL)
 														{
@@ -756,7 +742,7 @@ namespace FenvoTro
 																{
 																	buffSize = (-1) * buffSize;
 																}
-																dataBuffer = new byte[buffSize - 1 + 1];
+																dataBuffer = new byte[buffSize];
 															}
 
 														}
@@ -793,19 +779,17 @@ namespace FenvoTro
 					catch (System.ObjectDisposedException ex)
 					{
 						ProjectData.SetProjectError(ex);
-						ObjectDisposedException ex2 = ex;
 						ProjectData.ClearProjectError();
 					}
-					catch (Exception ex1)
+					catch (Exception ex)
 					{
 						
-						ProjectData.SetProjectError(ex1);
-						Exception ex3 = ex1;
+						ProjectData.SetProjectError(ex);
 						
 						try
 						{
 							
-							htmlc = Encoding.ASCII.GetBytes(FenvoTro.ErrorMessage.Replace("%error%", ex3.Message));
+							htmlc = Encoding.ASCII.GetBytes(FenvoTro.ErrorMessage.Replace("%error%", ex.Message));
 							responseCode = 500;
 							string anotherHeader = "HTTP/1.0 500 Internal Server Error\r\n" + "Server: FenvoTro HTTP Server " + My.MyProject.Application.Info.Version.ToString() + "\r\n" + "Date: " + DateAndTime.Now.ToUniversalTime().ToString("R", global::FenvoTro.FenvoTro.MyCultureInfo) + "\r\n" + "Content-Length: " + Conversions.ToString(htmlc.Length) + "\r\n" + "Content-Type: text/html\r\n\r\n";
 							
@@ -846,14 +830,13 @@ namespace FenvoTro
 						{
 							
 							ProjectData.SetProjectError(ex2);
-							Exception anex = ex2;
 							
 							if (FenvoTro.Logging != 0)
 							{
 								
-								FenvoTro.WritetoEventLog("(SendHTMLResponse [" + httpRequest + "]) " + Strings.Replace(ex3.Message, "\r\n", " "), EventLogEntryType.Error);
+								FenvoTro.WritetoEventLog("(SendHTMLResponse [" + httpRequest + "]) " + Strings.Replace(ex.Message, "\r\n", " "), EventLogEntryType.Error);
 								
-								FenvoTro.LogWriter(FenvoTro.writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message (SendHTMLResponse [" + httpRequest + "]) : " + Strings.Replace(ex3.Message, "\r\n", " ") + "\r\n");
+								FenvoTro.LogWriter(FenvoTro.writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Debug Message (SendHTMLResponse [" + httpRequest + "]) : " + Strings.Replace(ex.Message, "\r\n", " ") + "\r\n");
 								
 							}
 							ProjectData.ClearProjectError();

@@ -27,7 +27,7 @@ namespace FenvoTro {
             try {
                 if (CacheSessions != 0) {
                     if (SessionCache.Count > 0) {
-                        string[] Sessions = new string[SessionCache.Keys.Count - 1 + 1];
+                        string[] Sessions = new string[SessionCache.Keys.Count];
                         SessionCache.Keys.CopyTo(Sessions, 0);
                         Parallel.ForEach(Sessions, new Action<string>(CheckSessionCache));
                     }
@@ -66,7 +66,7 @@ namespace FenvoTro {
 
             try {
                 if (Freeware == false && BlacklistEP && QuarantineTable.Count > 0) {
-                        string[] EPList = new string[QuarantineTable.Keys.Count - 1 + 1];
+                        string[] EPList = new string[QuarantineTable.Keys.Count];
                         QuarantineTable.Keys.CopyTo(EPList, 0);
                         Parallel.ForEach(EPList, new Action<string>(CheckQuarantine));
                 }
@@ -78,7 +78,7 @@ namespace FenvoTro {
 
             try {
                 if (BlacklistEP && FirstFailureTable.Count > 0) {
-                        string[] EPList = new string[FirstFailureTable.Keys.Count - 1 + 1];
+                        string[] EPList = new string[FirstFailureTable.Keys.Count];
                         FirstFailureTable.Keys.CopyTo(EPList, 0);
                         Parallel.ForEach(EPList, new Action<string>(CheckFailureExpiry));
                 }
@@ -165,7 +165,7 @@ namespace FenvoTro {
                         options.DontFragment = true;
                         try
                         {
-                            NewLateBinding.LateCall(pingSender, null, "Send", new object[] { ARPTable.Rows[i]["ipaddress"], 10, buffer, options }, null, null, new bool[] { true, false, true, true }, true);
+                            pingSender.Send(Conversions.ToString(ARPTable.Rows[i]["ipaddress"]), 10, buffer, options);
                         }
                         catch (Exception exception)
                         {
@@ -190,10 +190,10 @@ namespace FenvoTro {
                     while (output.EndOfStream == false) {
                         try {
                             string temp = output.ReadLine().Trim();
-                            while (Conversions.ToBoolean(NewLateBinding.LateGet(temp, null, "Contains", new object[] { "  " }, null, null, null))) {
-                                temp = Conversions.ToString(NewLateBinding.LateGet(temp, null, "Replace", new object[] { "  ", " " }, null, null, null));
+                            while (temp.Contains("  ")) {
+                                temp = temp.Replace("  ", " ");
                             }
-                            string[] arpLine = (string[])NewLateBinding.LateGet(temp, null, "Split", new object[] { ' ' }, null, null, null);
+                            string[] arpLine = temp.Split(' ');
                             if (arpLine.Length > 1) {
                                 string macaddress = arpLine[1].ToUpper().Trim();
                                 IP = arpLine[0].Trim();
