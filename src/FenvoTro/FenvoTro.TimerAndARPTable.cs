@@ -217,25 +217,25 @@ namespace FenvoTro {
           
                 foreach (DictionaryEntry CAObject in CurrentARPList) {
                     if (ARPCache.ContainsKey(CAObject.Key) == false) {
-                        ARPCache.Add(RuntimeHelpers.GetObjectValue(CAObject.Key), RuntimeHelpers.GetObjectValue(CAObject.Value));
+                        ARPCache.Add(CAObject.Key, CAObject.Value);
                         AddtoARPTable(Conversions.ToString(CAObject.Key), Conversions.ToString(CAObject.Value));
-                        UpdateGUI("AddSession", Conversions.ToString(RuntimeHelpers.GetObjectValue(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(CAObject.Key, ";"), CAObject.Value), ";N/A;N/A;N/A"))));
+                        UpdateGUI("AddSession", Conversions.ToString(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(CAObject.Key, ";"), CAObject.Value), ";N/A;N/A;N/A")));
                         LogWriter(writer, Conversions.ToString(DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - New Client entry added: " + Conversions.ToString(CAObject.Value) + " (" + Conversions.ToString(CAObject.Key) + ")" + "\r\n"));
                     } else {
-                        if (Operators.ConditionalCompareObjectNotEqual(ARPCache[RuntimeHelpers.GetObjectValue(CAObject.Key)], CAObject.Value, false)) {
+                        if (Operators.ConditionalCompareObjectNotEqual(ARPCache[CAObject.Key], CAObject.Value, false)) {
                             RemoveFromARPTable(Conversions.ToString(CAObject.Key));
-                            Clear(Conversions.ToString(ARPCache[RuntimeHelpers.GetObjectValue(CAObject.Key)]), 3);
-                            ARPCache.Remove(RuntimeHelpers.GetObjectValue(CAObject.Key));
+                            Clear(Conversions.ToString(ARPCache[CAObject.Key]), 3);
+                            ARPCache.Remove(CAObject.Key);
                             UpdateGUI("RemoveSession", Conversions.ToString(CAObject.Key));
-                            ARPCache.Add(RuntimeHelpers.GetObjectValue(CAObject.Key), RuntimeHelpers.GetObjectValue(CAObject.Value)); AddtoARPTable(Conversions.ToString(CAObject.Key), Conversions.ToString(CAObject.Value));
-                            UpdateGUI("AddSession", Conversions.ToString(RuntimeHelpers.GetObjectValue(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(CAObject.Key, ";"), CAObject.Value), ";N/A;N/A;N/A"))));
+                            ARPCache.Add(CAObject.Key, CAObject.Value); AddtoARPTable(Conversions.ToString(CAObject.Key), Conversions.ToString(CAObject.Value));
+                            UpdateGUI("AddSession", Conversions.ToString(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(CAObject.Key, ";"), CAObject.Value), ";N/A;N/A;N/A")));
                             LogWriter(writer, Conversions.ToString(DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Client entry updated: " + Conversions.ToString(CAObject.Value) + " (" + Conversions.ToString(CAObject.Key) + ")" + "\r\n"));
                         }
                     }
                 }
                 foreach (DictionaryEntry COObject in new Hashtable(ARPCache)) {
                     if (CurrentARPList.ContainsKey(COObject.Key) == false && IdleCache.ContainsKey(COObject.Key) == false) {
-                        IdleCache.Add(RuntimeHelpers.GetObjectValue(COObject.Key), DateAndTime.Now);
+                        IdleCache.Add(COObject.Key, DateAndTime.Now);
                     }
                 }
                 try {
@@ -244,15 +244,15 @@ namespace FenvoTro {
                         DateTime IdleTimer = Conversions.ToDate(IdleObject.Value);
                         if (SessionInfos.IdleTimeout > 0) {
                             if (DateAndTime.Now.Subtract(IdleTimer).TotalSeconds > SessionInfos.IdleTimeout) {
-                                LogWriter(writer, Conversions.ToString(DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Client entry cleared due to idle timeout expiry: " + Conversions.ToString(ARPCache[RuntimeHelpers.GetObjectValue(IdleObject.Key)]) + " (" + Conversions.ToString(IdleObject.Key) + ")" + "\r\n"));
+                                LogWriter(writer, DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + " - Client entry cleared due to idle timeout expiry: " + Conversions.ToString(ARPCache[IdleObject.Key]) + " (" + Conversions.ToString(IdleObject.Key) + ")" + "\r\n");
                                 IdleCache.Remove(IdleObject.Key.ToString()); if (BlacklistEP)
                                 {
-                                    FirstFailureTable.Remove(Conversions.ToString(ARPCache[RuntimeHelpers.GetObjectValue(IdleObject.Key)]));
-                                    FailureCountTable.Remove(Conversions.ToString(ARPCache[RuntimeHelpers.GetObjectValue(IdleObject.Key)]));
+                                    FirstFailureTable.Remove(Conversions.ToString(ARPCache[IdleObject.Key]));
+                                    FailureCountTable.Remove(Conversions.ToString(ARPCache[IdleObject.Key]));
                                 }
                                 RemoveFromARPTable(Conversions.ToString(IdleObject.Key));
-                                Clear(Conversions.ToString(ARPCache[RuntimeHelpers.GetObjectValue(IdleObject.Key)]), 4);
-                                ARPCache.Remove(RuntimeHelpers.GetObjectValue(IdleObject.Key));
+                                Clear(Conversions.ToString(ARPCache[IdleObject.Key]), 4);
+                                ARPCache.Remove(IdleObject.Key);
                                 UpdateGUI("RemoveSession", Conversions.ToString(IdleObject.Key));
                             }
                         }

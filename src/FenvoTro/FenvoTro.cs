@@ -389,7 +389,7 @@ namespace FenvoTro
         {
             Guid HNetCfgMgrTypeID = new Guid("{304CE942-6E39-40D8-943A-B913C40C9CD4}");
             Type typeMgr = Type.GetTypeFromCLSID(HNetCfgMgrTypeID);
-            object objMgr = RuntimeHelpers.GetObjectValue(Activator.CreateInstance(typeMgr));
+            object objMgr = Activator.CreateInstance(typeMgr);
             INetFwMgr mgr = (INetFwMgr)objMgr;
             return mgr;
         }
