@@ -609,7 +609,7 @@ namespace FenvoTro
 						responseHeader = responseHeader + DateAndTime.Now.ToUniversalTime().ToString("R", global::FenvoTro.FenvoTro.MyCultureInfo) + "\r\n" + "Content-Length: " + Conversions.ToString(i) + "\r\n" + "Content-Type: " + contentType + "\r\n" + Interaction.IIf(!(string.Compare(sessCookie, "", false) == 0), sessCookie, "") + "Expires: ";
 						responseHeader = responseHeader + (contentType.Contains("html") ? "-1" : DateAndTime.Now.AddMinutes(3).ToString("r", global::FenvoTro.FenvoTro.MyCultureInfo)) + "\r\n" + "\r\n";
 						
-						byte[] xx;
+						byte[] redirectBytes;
 						
 						if (FenvoTro.SocketConnected(MyHTTPclient.Client))
 						{
@@ -621,16 +621,16 @@ namespace FenvoTro
 								
 								responseHeader = "HTTP/1.0 302 Found\r\nServer: FenvoTro HTTP Server " + My.MyProject.Application.Info.Version.ToString() + "\r\n" + "Location: http" + (FenvoTro.TLSEnabled ? "s" : "") + "://" + FenvoTro.ScopeAddress + "/tslogin" + (string.Compare(InternetHost, "", false) != 0 ? "?host=" + InternetHost : "") + "\r\n" + "Date: " + DateAndTime.Now.ToUniversalTime().ToString("R", global::FenvoTro.FenvoTro.MyCultureInfo) + "\r\n" + "Content-Length: 0" + "\r\n" + "\r\n";
 								
-								xx = Encoding.ASCII.GetBytes(responseHeader);
+								redirectBytes = Encoding.ASCII.GetBytes(responseHeader);
 								
 								if (isSSL)
 								{
-									sslStream.Write(xx, 0, xx.Length);
+									sslStream.Write(redirectBytes, 0, redirectBytes.Length);
 									sslStream.Flush();
 								}
 								else
 								{
-									serverSockStream.Write(xx, 0, xx.Length);
+									serverSockStream.Write(redirectBytes, 0, redirectBytes.Length);
 									serverSockStream.Flush();
 								}
 							}
@@ -639,12 +639,12 @@ namespace FenvoTro
 								
 								if (inMemory)
 								{
-									byte[] x;
-									x = Encoding.ASCII.GetBytes(responseHeader);
+									byte[] headerBytes;
+									headerBytes = Encoding.ASCII.GetBytes(responseHeader);
 									
 									if (isSSL)
 									{
-										sslStream.Write(x, 0, x.Length);
+										sslStream.Write(headerBytes, 0, headerBytes.Length);
 										if (!Head)
 										{
 											sslStream.Write(htmlc, 0, htmlc.Length);
@@ -653,7 +653,7 @@ namespace FenvoTro
 									}
 									else
 									{
-										serverSockStream.Write(x, 0, x.Length);
+										serverSockStream.Write(headerBytes, 0, headerBytes.Length);
 										if (!Head)
 										{
 											serverSockStream.Write(htmlc, 0, htmlc.Length);
@@ -679,23 +679,23 @@ namespace FenvoTro
 												int buffSize;
 												int buffIndex;
 												byte[] dataBuffer;
-												byte[] xy;
+												byte[] headerBytes;
 												
 												dataBuffer = new byte[1024];
 												
-												xy = Encoding.ASCII.GetBytes(responseHeader);
+												headerBytes = Encoding.ASCII.GetBytes(responseHeader);
 												
 												buffIndex = 0;
 												buffSize = 1024;
 												
 												if (isSSL)
 												{
-													sslStream.Write(xy, 0, xy.Length);
+													sslStream.Write(headerBytes, 0, headerBytes.Length);
 													sslStream.Flush();
 												}
 												else
 												{
-													serverSockStream.Write(xy, 0, xy.Length);
+													serverSockStream.Write(headerBytes, 0, headerBytes.Length);
 													serverSockStream.Flush();
 												}
 												
@@ -759,16 +759,16 @@ namespace FenvoTro
 										responseCode = 302;
 										
 										responseHeader = "HTTP/1.0 302 Found\r\nServer: FenvoTro HTTP Server " + My.MyProject.Application.Info.Version.ToString() + "\r\n" + "Location: http" + (FenvoTro.TLSEnabled ? "s" : "") + "://" + FenvoTro.ScopeAddress + "/fenvotro" + "\r\n" + "Date: " + DateAndTime.Now.ToUniversalTime().ToString("R", global::FenvoTro.FenvoTro.MyCultureInfo) + "\r\n" + "Content-Length: 0" + "\r\n" + "\r\n";
-										xx = Encoding.ASCII.GetBytes(responseHeader);
+										redirectBytes = Encoding.ASCII.GetBytes(responseHeader);
 										
 										if (isSSL)
 										{
-											sslStream.Write(xx, 0, xx.Length);
+											sslStream.Write(redirectBytes, 0, redirectBytes.Length);
 											sslStream.Flush();
 										}
 										else
 										{
-											serverSockStream.Write(xx, 0, xx.Length);
+											serverSockStream.Write(redirectBytes, 0, redirectBytes.Length);
 											serverSockStream.Flush();
 										}
 									}
@@ -793,20 +793,20 @@ namespace FenvoTro
 							responseCode = 500;
 							string anotherHeader = "HTTP/1.0 500 Internal Server Error\r\n" + "Server: FenvoTro HTTP Server " + My.MyProject.Application.Info.Version.ToString() + "\r\n" + "Date: " + DateAndTime.Now.ToUniversalTime().ToString("R", global::FenvoTro.FenvoTro.MyCultureInfo) + "\r\n" + "Content-Length: " + Conversions.ToString(htmlc.Length) + "\r\n" + "Content-Type: text/html\r\n\r\n";
 							
-							byte[] x = Encoding.ASCII.GetBytes(anotherHeader);
+							byte[] headerBytes = Encoding.ASCII.GetBytes(anotherHeader);
 
 							if (FenvoTro.SocketConnected(MyHTTPclient.Client))
 							{
 								
 								if (isSSL)
 								{
-									sslStream.Write(x, 0, x.Length);
+									sslStream.Write(headerBytes, 0, headerBytes.Length);
 									sslStream.Write(htmlc, 0, htmlc.Length);
 									sslStream.Flush();
 								}
 								else
 								{
-									serverSockStream.Write(x, 0, x.Length);
+									serverSockStream.Write(headerBytes, 0, headerBytes.Length);
 									serverSockStream.Write(htmlc, 0, htmlc.Length);
 									serverSockStream.Flush();
 								}

@@ -384,10 +384,10 @@ namespace FenvoTro {
         }
 
         private static bool IsIpInNetwork(IPAddress ip, IPAddress network) {
-            Int64 iIp;
-            var siIp = BitConverter.ToUInt32(network.GetAddressBytes(), 0);
-            iIp = BitConverter.ToUInt32(IPAddress.Parse("255.255.255.0").GetAddressBytes(), 0);
-            return ((iIp & siIp) == (iIp & BitConverter.ToUInt32(ip.GetAddressBytes(), 0)));
+            Int64 mask;
+            var net = BitConverter.ToUInt32(network.GetAddressBytes(), 0);
+            mask = BitConverter.ToUInt32(IPAddress.Parse("255.255.255.0").GetAddressBytes(), 0);
+            return ((mask & net) == (mask & BitConverter.ToUInt32(ip.GetAddressBytes(), 0)));
         }
 
         private static int WritetoEventLog(string sEvent, EventLogEntryType MessType) {
