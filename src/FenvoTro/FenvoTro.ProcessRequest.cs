@@ -112,18 +112,18 @@ namespace FenvoTro
                         {
                             string myReqStr = "";
 
-                            string[] Array = reqStr.Trim().Split(' ');
+                            string[] requestParts = reqStr.Trim().Split(' ');
                             string hostheader = "";
 
-                            if (Array.Length > 1)
+                            if (requestParts.Length > 1)
                             {
-                                var myRequest = Array[0].Trim().ToUpper();
-                                var message = Array[1].Trim();
-                                bool isHEAD = Convert.ToBoolean(Microsoft.VisualBasic.Interaction.IIf(myRequest.Equals("HEAD"), true, false));
+                                var myRequest = requestParts[0].Trim().ToUpper();
+                                var message = requestParts[1].Trim();
+                                bool isHEAD = myRequest.Equals("HEAD");
 
                                 if (myRequest.Equals("GET") || isHEAD || myRequest.Equals("POST"))
                                 {
-                                    myReqStr = CleanString(Array[1].Trim());
+                                    myReqStr = CleanString(requestParts[1].Trim());
 
                                     if (myRequest.Equals("GET") || isHEAD)
                                     {
