@@ -143,10 +143,11 @@ namespace FenvoTro
 								}
 								answer[8] = 0;
 								answer[9] = 2;
-								answer[12] = Conversions.ToByte(Conversions.ToString(FenvoTro.ScopeAddress).Split('.')[0]);
-								answer[13] = Conversions.ToByte(Conversions.ToString(FenvoTro.ScopeAddress).Split('.')[1]);
-								answer[14] = Conversions.ToByte(Conversions.ToString(FenvoTro.ScopeAddress).Split('.')[2]);
-								answer[15] = Conversions.ToByte(Conversions.ToString(FenvoTro.ScopeAddress).Split('.')[3]);
+								string[] scopeOctets = Conversions.ToString(FenvoTro.ScopeAddress).Split('.');
+								answer[12] = Conversions.ToByte(scopeOctets[0]);
+								answer[13] = Conversions.ToByte(scopeOctets[1]);
+								answer[14] = Conversions.ToByte(scopeOctets[2]);
+								answer[15] = Conversions.ToByte(scopeOctets[3]);
 								message = (byte[])Utils.CopyArray(message, new byte[message.Length + 16]);
 								Array.Copy(answer, 0, message, message.Length - 16, 16);
 								message[2] = 129;
